@@ -1,0 +1,4 @@
+using System.Buffers.Binary;
+using System.Security.Cryptography;
+
+namespace RalviTec.Core.Agent;
