@@ -5,14 +5,6 @@ using Renci.SshNet.Security;
 namespace RalviTec.Core.Agent;
 
 /// <summary>
-/// How long the agent keeps an unlocked key's parsed form. Defaults to eight hours.
-/// </summary>
-public enum KeyRetention
-{
-	Minutes30, Hours2, Hours4, Hours8, UntilExit
-}
-
-/// <summary>
 /// One key the agent holds. The public part is always at hand; the rest only exists
 /// between unlocking and relocking.
 /// </summary>

@@ -56,17 +56,17 @@ public sealed class KeyAgent(Func<AgentKey, bool> confirm, Func<AgentKey, Privat
 	{
 		try
 		{
-			if (request.IsEmpty) return [WireType.Failure];
+			if (request.IsEmpty) return [AgentMessage.Failure];
 			return request[0] switch
 			{
-				WireType.RequestIdentities => ListKeys(Keys),
-				WireType.SignRequest => Sign(request[1..]),
-				WireType.Extension => Extension(request[1..]),
-				_ => [WireType.Failure]
+				AgentMessage.RequestIdentities => ListKeys(Keys),
+				AgentMessage.SignRequest => Sign(request[1..]),
+				AgentMessage.Extension => Extension(request[1..]),
+				_ => [AgentMessage.Failure]
 			};
 		}
 		catch (Exception e) when (e is FormatException or SshException or ObjectDisposedException or CryptographicException)
-		{ return [WireType.Failure]; }
+		{ return [AgentMessage.Failure]; }
 	}
 
 	public WebLogin? WebLogin { get; set; }
@@ -82,12 +82,12 @@ public sealed class KeyAgent(Func<AgentKey, bool> confirm, Func<AgentKey, Privat
 			case "web-login@fenreno.net" when WebLogin is { } login:
 				return new WireWriter(Success).Bytes(Encoding.UTF8.GetBytes(login.Handle(r.Bytes()))).ToArray();
 		}
-		return [WireType.Failure];
+		return [AgentMessage.Failure];
 	}
 
 	private static byte[] ListKeys(IReadOnlyList<AgentKey> keys)
 	{
-		var w = new WireWriter(WireType.IdentitiesAnswer).UInt32((uint)keys.Count);
+		var w = new WireWriter(AgentMessage.Identities).UInt32((uint)keys.Count);
 		foreach (var k in keys)
 			w.Bytes(k.PublicBlob).Bytes(Encoding.UTF8.GetBytes(k.Name));
 		return w.ToArray();
@@ -102,7 +102,7 @@ public sealed class KeyAgent(Func<AgentKey, bool> confirm, Func<AgentKey, Privat
 		// Add keeps public parts unique, so at most one key matches.
 		var key = Keys.FirstOrDefault(k => k.PublicBlob.AsSpan().SequenceEqual(blob));
 		byte[]? sig = key is null ? null : Sign(key, data, flags, false);
-		return sig is null ? [WireType.Failure] : new WireWriter(WireType.SignResponse).Bytes(sig).ToArray();
+		return sig is null ? [AgentMessage.Failure] : new WireWriter(AgentMessage.SignResponse).Bytes(sig).ToArray();
 	}
 
 	/// <summary>

@@ -181,7 +181,7 @@ public sealed class RemoteFiles : IDisposable
         await using var stream = new FileStream(local, FileMode.Open, FileAccess.Read,
             FileShare.ReadWrite, 4096, useAsync: true);
         // Overwrite is true because the question, where one was needed, is already answered.
-        await Client.UploadFileAsync(stream, remote, overwrite: true,
+        await Client.UploadFileAsync(stream, remote, canOverride: true,
             new Relay<Renci.SshNet.UploadFileProgressReport>(
                 r => transfer.Report(name, r.TotalBytesUploaded)),
             ct).ConfigureAwait(false);

@@ -55,7 +55,7 @@ internal sealed class AgentForwarding(
         // never reaches the key.
         if (await FindAsync(request).ConfigureAwait(false) is not var (key, data) ||
             !await IsAllowedAsync(key, data, ct).ConfigureAwait(false))
-            return [SshAgent.Failure];
+            return [AgentMessage.Failure];
         // Signing may block, so it runs on its own thread.
         return await Blocking.Run(() => key.Handle(request)).ConfigureAwait(false);
     }

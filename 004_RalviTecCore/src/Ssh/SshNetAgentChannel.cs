@@ -7,7 +7,6 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using Renci.SshNet.Messages;
 using Renci.SshNet.Messages.Connection;
-using Renci.SshNet.Messages.Userauth;
 
 namespace RalviTec.Core.Ssh;
 

@@ -38,6 +38,18 @@ public static partial class ColumnDetector
             "description", "beschreibung", "remark", "remarks", "notiz", "notizen", "anmerkung", "info", "hinweis"],
     };
 
+    /// <summary>
+    /// How well a header names the field: 40 when it is one of the field's names once case,
+    /// spaces and punctuation are dropped, 20 when such a name of four letters or more is part of
+    /// it ("server_ip_address"), else 0.
+    /// </summary>
+    private static double NameScore(ServerField field, string header)
+    {
+        var key = string.Concat(header.Where(char.IsLetterOrDigit)).ToLowerInvariant();
+        if (Names[field].Contains(key)) return 40;
+        return Names[field].Any(n => n.Length >= 4 && key.Contains(n)) ? 20 : 0;
+    }
+
     /// <summary>The column chosen for each field: host first, then by score; each column is used once.</summary>
     public static System.Collections.Generic.Dictionary<ServerField, string> Detect(ServerRows data)
     {
@@ -84,7 +96,7 @@ public static partial class ColumnDetector
         {
             // At least 60% must look like hosts. The bonus then counts IPs and names ending in a
             // dot and two letters: 8 of 10 gives 40.
-            case ServerField.Host when Share(LooksLikeHost) < 0.6:
+            case ServerField.Host when Share(v => ServerTable.ParseHost(v) is not null) < 0.6:
                 return null;
             case ServerField.Host:
                 // dotted hosts and raw IPv4/IPv6s
@@ -99,7 +111,7 @@ public static partial class ColumnDetector
             case ServerField.State when Share(v => v.Length <= 30) < 0.8:
                 return null;
             case ServerField.State:
-                return 60 * Share(v => ServerStates.Recognize(v) != StateKind.None);
+                return 60 * Share(v => ServerStates.Recognize(v) != StateKind.Other);
             // a description reads like sentences rather than single words
             case ServerField.Note:
                 return Share(v => v.Contains(' ') && v.Length > 12) >= 0.5 ? 25 : 0;

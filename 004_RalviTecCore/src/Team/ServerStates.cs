@@ -19,4 +19,11 @@ public static class ServerStates
             "int", "integration", "abnahme", "schulung"]),
         (StateKind.Production, ["prod", "prd", "production", "productive", "produktiv", "produktion", "live", "produktivsystem", "wirkbetrieb"]),
     ];
+
+    /// <summary>The kind a label names, compared without case; Other for any label not known.</summary>
+    public static StateKind Recognize(string label)
+    {
+        var name = label.Trim().ToLowerInvariant();
+        return Known.FirstOrDefault(k => k.Names.Contains(name)).Kind;
+    }
 }

@@ -95,13 +95,11 @@ public static class SourceFile
             {
                 // Shared is applied again on load, so a file cannot set credentials or forwarding
                 // settings on the receiving machine.
-                var item = Shared(s) with { };
                 // The name is cleaned and cut at 100 characters. An empty result falls back to the
                 // host.
-                string name = ServerTable.Clean(s.Name, MaxSources);
+                string name = ServerTable.Clean(s.Name, 100);
 
-                item.Name = name is [_, ..] ? name : s.Host;
-                return item;
+                return Shared(s) with { Name = name is [_, ..] ? name : s.Host };
             }).ToList();
     }
 

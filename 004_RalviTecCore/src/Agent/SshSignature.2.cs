@@ -1,4 +1,0 @@
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-
-namespace RalviTec.Core.Agent;
