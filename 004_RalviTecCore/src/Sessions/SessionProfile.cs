@@ -13,8 +13,9 @@ public sealed record SessionProfile {
 	public string Host { get; init; } = "";
 	public int Port { get; init; } = 22;
 	public string User { get; init; } = "";
-	public string KeyFile { get; init; } = "";
-	public string TerminalType { get; init; } = "xterm-256color";
+	public string? KeyFile { get; init; }
+	/// <summary>Null means automatic: detected from the server.</summary>
+	public string? TerminalType { get; init; }
 	public bool ForwardAgent { get; init; } = true;
 	public bool ForwardConfirm { get; init; } = true;
 

@@ -51,6 +51,15 @@ internal sealed class AgentForwarding(
 
     internal async Task<byte[]> HandleAsync(byte[] request, CancellationToken ct)
     {
+        // The identities request lists the keys that may be forwarded; the client picks its blob
+        // from them.
+        if (request[0] == AgentMessage.RequestIdentities)
+        {
+            var keys = await Blocking.Run(FindKeys).ConfigureAwait(false);
+            var answer = new WireWriter(AgentMessage.Identities).UInt32((uint)keys.Count);
+            foreach (var k in keys) answer.Bytes(k.Blob).Bytes(Encoding.UTF8.GetBytes(k.Name));
+            return answer.ToArray();
+        }
         // An unknown key or a refused prompt both get a one-byte failure reply. The request itself
         // never reaches the key.
         if (await FindAsync(request).ConfigureAwait(false) is not var (key, data) ||

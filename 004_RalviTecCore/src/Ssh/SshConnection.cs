@@ -9,7 +9,8 @@ using Renci.SshNet.Common;
 
 namespace RalviTec.Core.Ssh;
 
-public delegate string AuthPrompt(string address, string prompt, bool echo);
+/// <summary>Null cancels the login.</summary>
+public delegate string? AuthPrompt(string address, string prompt, bool echo);
 
 /// <summary>
 /// Refuse is 0, so default(ForwardAnswer) refuses.
