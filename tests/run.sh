@@ -45,7 +45,8 @@ MaxStartups 100
 Subsystem sftp internal-sftp
 CONF
 mkdir -p /run/sshd
-[[ -f $state/sshd.pid ]] && kill "$(cat "$state/sshd.pid")" 2>/dev/null && sleep 0.5 || true
+# A test server left from an earlier run, of this clone or another, gives way.
+pkill -f 'sshd -f .*/tests/state/sshd_config' && sleep 0.5 || true
 /usr/sbin/sshd -f "$state/sshd_config"
 
 dotnet test RalviTec.slnx
