@@ -14,7 +14,7 @@ missing=()
 command -v ssh-add >/dev/null || missing+=(openssh-client)
 command -v socat >/dev/null || missing+=(socat)
 command -v puttygen >/dev/null || missing+=(putty-tools)
-command -v mariadbd >/dev/null || missing+=(mariadb-server)
+[[ -x /usr/sbin/mariadbd ]] || missing+=(mariadb-server)
 if ((${#missing[@]})); then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
@@ -48,5 +48,18 @@ mkdir -p /run/sshd
 # A test server left from an earlier run, of this clone or another, gives way.
 pkill -f 'sshd -f .*/tests/state/sshd_config' && sleep 0.5 || true
 /usr/sbin/sshd -f "$state/sshd_config"
+
+# MariaDB on 127.0.0.1:33306 with a data folder of its own and an admin account for the tests,
+# which make their own database, table and read-only user.
+pkill -f 'mariadbd .*--datadir=.*/tests/state/mariadb' && sleep 2 || true
+if [[ ! -d $state/mariadb/mysql ]]; then
+  mariadb-install-db --user=root --datadir="$state/mariadb" --auth-root-authentication-method=socket >/dev/null
+fi
+/usr/sbin/mariadbd --no-defaults --user=root --datadir="$state/mariadb" --bind-address=127.0.0.1 --port=33306 \
+  --socket="$state/mariadb.sock" --pid-file="$state/mariadb.pid" --skip-log-bin >"$state/mariadb.log" 2>&1 &
+for _ in $(seq 60); do [[ -S $state/mariadb.sock ]] && break; sleep 0.5; done
+mariadb --no-defaults --socket="$state/mariadb.sock" -u root -e \
+  "CREATE USER IF NOT EXISTS 'ralviadmin'@'127.0.0.1' IDENTIFIED BY 'Admin-Pass-2026';
+   GRANT ALL ON *.* TO 'ralviadmin'@'127.0.0.1' WITH GRANT OPTION;"
 
 dotnet test RalviTec.slnx
