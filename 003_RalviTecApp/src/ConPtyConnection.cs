@@ -7,7 +7,7 @@ using Microsoft.Win32.SafeHandles;
 
 namespace RalviTec.App;
 
-internal sealed unsafe partial class ConPtyConnection : ITerminalConnection
+internal sealed partial class ConPtyConnection : ITerminalConnection
 {
     public event Action<ReadOnlyMemory<byte>>? DataReceived;
     public event Action<Exception?>? Closed;

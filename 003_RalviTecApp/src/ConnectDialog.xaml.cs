@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -86,7 +87,7 @@ public partial class ConnectDialog : Window
         if (port != null) PortBox.Text = port.ToString();
     }
 
-    private Credential? Selected => CredentialBox.SelectedItem is Credential { Id: not Guid.Empty } c ? c : null;
+    private Credential? Selected => CredentialBox.SelectedItem is Credential c && c.Id != Guid.Empty ? c : null;
     private void OnCredential(object sender, SelectionChangedEventArgs e) =>
         ManualPanel.Visibility = Selected == null ? Visibility.Visible : Visibility.Collapsed;
 
@@ -100,7 +101,7 @@ public partial class ConnectDialog : Window
 
     private void OnTunnels(object sender, RoutedEventArgs e)
     {
-        new TunnelWindow(_tunnels, NameBox.Text.Trim()) { Owner = this }.ShowDialog();
+        new TunnelWindow(_tunnels, NameBox.Text.Trim(), live: false, save: null) { Owner = this }.ShowDialog();
         ShowTunnels();
     }
 
@@ -130,17 +131,17 @@ public partial class ConnectDialog : Window
         {
             Host = host, Port = int.Parse(PortBox.Text), User = user,
             Name = NameBox.Text.Trim(),
+            KeyFile = key.Length > 0 ? key : null,
+            // Cleared so choosing "none" drops an earlier link.
+            CredentialId = null,
+            JumpSessionId = JumpBox.SelectedItem is SessionProfile jump && jump.Id != Guid.Empty ? jump.Id : null,
+            Folder = FolderBox.Text,
+            Tunnels = _tunnels.Tunnels,
+            ForwardAgent = ForwardBox.IsChecked == true,
+            ForwardConfirm = ForwardConfirmBox.IsChecked == true,
+            // Index 0 is the automatic entry and is stored as null.
+            TerminalType = TerminalBox.SelectedIndex > 0 ? (string)TerminalBox.SelectedItem : null,
         };
-        Profile.KeyFile = key.Length > 0 ? key : null;
-        // Cleared so choosing "none" drops an earlier link.
-        Profile.CredentialId = null;
-        Profile.JumpSessionId = JumpBox.SelectedItem is SessionProfile jump and not { Id: Guid.Empty } ? jump.Id : null;
-        Profile.Folder = FolderBox.Text;
-        Profile.Tunnels = _tunnels.Tunnels;
-        Profile.ForwardAgent = ForwardBox.IsChecked == true;
-        Profile.ForwardConfirm = ForwardConfirmBox.IsChecked == true;
-        // Index 0 is the automatic entry and is stored as null.
-        Profile.TerminalType = TerminalBox.SelectedIndex > 0 ? (string)TerminalBox.SelectedItem : null;
         if (Selected is { } credential) Profile = credential.ApplyTo(Profile);
         else
         {

@@ -64,7 +64,7 @@ public partial class DatabaseDialog
 	static string NameOf(ServerField field) => field switch
 	{
 		ServerField.Host => "Host", ServerField.Port => "Port", ServerField.Name => T.S("name"),
-		ServerField.User => T.S("user"), ServerField.Project => T.S("db_project"), ServerField.Status => T.S("status"),
+		ServerField.User => T.S("user"), ServerField.Project => T.S("db_project"), ServerField.State => T.S("status"),
 		_ => T.S("db_note"),
 	};
 
@@ -216,7 +216,8 @@ public partial class DatabaseDialog
 	{
 		if (Read() is not { } source || (source.Table.Length == 0 && source.Query is null)) return;
 		if (await RunAsync(cancel => ServerDatabase.SampleAsync(source, cancel)) is not { } sample) return;
-		ShowSample(sample, source.Columns);
+		// A table with no mapping yet gets the columns that look like each field.
+		ShowSample(sample, source.Columns.Count > 0 ? source.Columns : ColumnDetector.Detect(sample));
 	}
 
 	void ShowSample(ServerRows sample, IReadOnlyDictionary<ServerField, string> columns)
@@ -231,6 +232,8 @@ public partial class DatabaseDialog
 			box.SelectedIndex = index >= 0 ? index + 1 : 0;
 		}
 		_filling = false;
+		// Saving needs a sample to map; Show clears it with an empty one.
+		SaveButton.IsEnabled = sample.Columns.Count > 0;
 		ShowPreview();
 	}
 

@@ -122,7 +122,7 @@ internal partial class InfoWindow : Window
     public void ShowUpdate(UpdateInfo update)
     {
         _update = update;
-        _status.Text = T.S("update_available", $"{UpdateFlow.Target.title} {update.Version}");
+        _status.Text = T.S("update_available", $"{UpdateFlow.Target.Name} {update.Version}");
         _install.Visibility = Visibility.Visible;
     }
 

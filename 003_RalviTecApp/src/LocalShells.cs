@@ -146,3 +146,10 @@ internal static class LocalShells
         yield return new("CMD", "cmd.exe", $"\"{Path.Combine(Environment.SystemDirectory, "cmd.exe")}\"", Home, false);
     }
 }
+
+/// <summary>A shell this computer can start: its command line runs in Folder.</summary>
+public sealed record LocalShell(string Name, string Detail, string CommandLine, string Folder, bool IsWsl)
+{
+    /// <summary>The key a visibility rule names: every WSL distribution shares one.</summary>
+    public string VisibilityKey => IsWsl ? LocalShells.Wsl : Name;
+}

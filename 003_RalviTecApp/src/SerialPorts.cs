@@ -132,4 +132,4 @@ internal static class SerialPorts
 }
 
 // One server the session dialog can connect to, and the group it is listed under.
-internal sealed record ServerItem(RalviTec.Core.Team.DatabaseServer Server, string Group);
+internal sealed record ServerItem(RalviTec.Core.Team.DatabaseServer Server, string Group = "");

@@ -1,5 +1,7 @@
+using System.IO;
 using System.Text;
 using System.Threading.Channels;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using RalviTec.Core.Keys;
@@ -326,6 +328,9 @@ public sealed class SessionView : Grid, IDisposable
     /// <summary>Direkter Zugriff auf das Terminal – nur für Tests.</summary>
     internal TerminalControl TerminalForTests => _terminal;
 
+    /// <summary>The emulator, whose title and bell the tab shows.</summary>
+    public TerminalEmulator Emulator => _terminal.Terminal;
+
     public string GetAllText() => _terminal.GetAllText();
 
     /// <summary>Zwischenablage in die Sitzung einfügen – wie Rechtsklick im Terminal.</summary>
@@ -354,6 +359,29 @@ public sealed class SessionView : Grid, IDisposable
         if (Serial is not null) { _ = StartSerial(Serial); return; }
         if (_shell is not null) { StartShell(_shell); return; }
         _ = ConnectAsync();
+    }
+
+    /// <summary>Startet die lokale Shell über ConPTY in der aktuellen Terminalgröße, so wie
+    /// StartSerial den seriellen Anschluss verbindet.</summary>
+    private void StartShell(LocalShell shell)
+    {
+        var connection = new ConPtyConnection();
+        connection.DataReceived += data => OnData(connection, data);
+        connection.Closed += error => Dispatcher.BeginInvoke(() => OnClosed(connection, error));
+        _connection = connection;
+        int cols, rows;
+        lock (_terminal.Terminal.Sync) { cols = _terminal.Terminal.Columns; rows = _terminal.Terminal.Rows; }
+        try
+        {
+            connection.Start(shell.CommandLine, shell.Folder, cols, rows);
+            _connected = true;
+            SetStatus($"{shell.Name} · {shell.Detail}");
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or COMException or IOException)
+        {
+            connection.Dispose();
+            Fail(ex.Message);
+        }
     }
 
     private async Task StartSerial(SerialTarget target)
@@ -595,7 +623,7 @@ public sealed class SessionView : Grid, IDisposable
             var refuse = T.S("forward_refuse");
             var dialog = new Notice(Window.GetWindow(this), T.S("forward_question", server),
                 T.S("forward_title"), NoticeKind.Question, [once, forever, refuse],
-                defaultIndex: 2, detail);
+                defaultButton: 2, detail);
             return await dialog.AskAsync(ct) switch
             {
                 0 => ForwardAnswer.Once,

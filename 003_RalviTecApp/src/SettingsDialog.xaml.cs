@@ -136,5 +136,5 @@ public partial class SettingsDialog : Window
         }
     }
 
-    private void OnAbout(object sender, RoutedEventArgs e) => AboutDialog.Show(this);
+    private void OnAbout(object sender, RoutedEventArgs e) => App.ShowAbout(this);
 }

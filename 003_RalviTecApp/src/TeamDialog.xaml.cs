@@ -48,7 +48,7 @@ public partial class TeamDialog : Window
         "team_import", "team_import_hint", import.Items.Select(i => new Row(i.Session,
             T.S(i.State switch { TeamState.New => "team_new", TeamState.Changed => "team_changed", _ => "team_same" }) + " · " +
             (i.OldAddress == null ? "" : i.OldAddress + " → ") + i.Session.Address,
-            i.State == TeamState.New, i.State != TeamState.Unchanged)).ToList())
+            i.State == TeamState.New, i.State != TeamState.Same)).ToList())
     {
         // Import shows no password or credential options, only the choice to trust server keys.
         ExportOptions.Visibility = Visibility.Collapsed;

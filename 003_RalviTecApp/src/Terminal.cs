@@ -307,7 +307,7 @@ void DrawLine(DrawingContext dc, Line line, int selFrom, int selTo)
 		if (bg != _colors.Background)
 			dc.DrawRectangle(Brush(bg), null, new Rect(x, 0, w, _cellH));
 
-		if ((flags & CellFlags.Concealed) == 0)
+		if ((flags & CellFlags.Hidden) == 0)
 		{
 			var brush = Brush(fg);
 			DrawText(dc, cells, start, end, x, brush, flags);
@@ -316,7 +316,7 @@ void DrawLine(DrawingContext dc, Line line, int selFrom, int selTo)
 			double bar = Math.Max(1, Math.Round(_dip)) / _dip;
 			if ((flags & CellFlags.Underline) != 0)
 				dc.DrawRectangle(brush, null, new Rect(x, _baseline + bar, w, bar));
-			if ((flags & CellFlags.Strikethrough) != 0)
+			if ((flags & CellFlags.Strike) != 0)
 				dc.DrawRectangle(brush, null, new Rect(x, Math.Round(_baseline * 0.68 * _dip) / _dip, w, bar));
 		}
 		start = end;
@@ -326,9 +326,9 @@ void DrawLine(DrawingContext dc, Line line, int selFrom, int selTo)
 	(Color fg, Color bg, CellFlags flags) Attrs(int i)
 	{
 		var c = cells[i];
-		// Blink, Overline and Wide are never drawn, so they are masked out to avoid splitting runs
+		// Blink and Wide are never drawn, so they are masked out to avoid splitting runs
 		// of cells that look the same.
-		var flags = c.Flags & ~(CellFlags.Blink | CellFlags.Overline | CellFlags.Wide);
+		var flags = c.Flags & ~(CellFlags.Blink | CellFlags.Wide);
 		bool bold = (flags & CellFlags.Bold) != 0;
 		var fg = Resolve(c.Fg, _colors.Foreground, bold);
 		var bg = Resolve(c.Bg, _colors.Background, false);
@@ -514,7 +514,7 @@ protected override void OnKeyDown(KeyEventArgs e)
 	// them.
 	if (key2 is { } code && !(key == Key.Tab && (ctrl || alt)))
 	{
-		var modsInt = (alt ? TermModifiers.Alt : 0) | (shift ? TermModifiers.Shift : 0) | (ctrl ? TermModifiers.Control : 0);
+		var modsInt = (alt ? TermModifiers.Alt : 0) | (shift ? TermModifiers.Shift : 0) | (ctrl ? TermModifiers.Ctrl : 0);
 		Type(target =>
 		{
 			bool application;

@@ -75,12 +75,12 @@ internal sealed class ThemeEditor : StackPanel
         };
         set
         {
-            foreach (var (field, text) in new (ColorField, string)[]
+            foreach (var (picker, text) in new (ColorField, string)[]
             { (_accent, value.Accent), (_button, value.Button), (_background, value.Background), (_terminal, value.Terminal), (_text, value.Text) })
             {
                 // A colour that fails to parse leaves its picker unchanged; Glow is always
                 // applied.
-                if (Rgb.TryParse(text, out var rgb)) field.Show(rgb);
+                if (Rgb.TryParse(text, out var rgb)) picker.Show(rgb);
             }
             _glow.IsChecked = value.Glow;
         }

@@ -204,7 +204,7 @@ public partial class App : Application
         _window.Activate();
     }
 
-    public void ShowAbout() => ProductWindow.OpenFree(_window, "RalviTecAgent",
+    public void ShowAbout() => InfoWindow.OpenFree(_window, "RalviTecAgent",
         "Assets/agent.ico", T.S("agent_about"), Update);
 
     // checked at startup (1 minute in, off the launch) and every few hours while running

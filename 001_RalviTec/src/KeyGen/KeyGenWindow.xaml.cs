@@ -110,7 +110,7 @@ public partial class KeyGenWindow : Window
     }
 
     internal void OnAbout(object sender, RoutedEventArgs e) =>
-        App.ProductWindow.OpenFree(this, "GrabKEYgen", "Assets/keygen.ico", T.S("keygen_about"));
+        App.InfoWindow.OpenFree(this, "GrabKEYgen", "Assets/keygen.ico", T.S("keygen_about"));
 
     private void OnCopy(object sender, RoutedEventArgs e) => WindowsClipboard.Set(PublicBox.Text);
 
