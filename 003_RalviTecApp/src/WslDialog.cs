@@ -79,6 +79,15 @@ public partial class WslDialog : Window
         if (dialog.ShowDialog(this) == true) Finish(WslTools.InstallFile(dialog.FileName));
     }
 
+    /// <summary>The check runs in a shell tab of its own, so its findings stay readable.</summary>
+    private void OnCheck(object sender, RoutedEventArgs e) => Finish(WslTools.Check());
+
+    /// <summary>A declined elevation prompt keeps the dialog open.</summary>
+    private void OnRepair(object sender, RoutedEventArgs e)
+    {
+        if (WslTools.Repair()) DialogResult = true;
+    }
+
     private void Finish(LocalShell install)
     {
         Result = install;
