@@ -116,7 +116,7 @@ public partial class AgentWindow : Window
                 // once the loop ends.
                 if (await Task.Run(() => KeyTool.OpenPlain(path)) is { } plain)
                 {
-                    Add(new AgentKey(plain, path));
+                    Add(new AgentKey(plain, path, false));
                     continue;
                 }
             }

@@ -63,6 +63,48 @@ internal sealed partial class PageantWindow : IDisposable
     [DllImport("kernel32.dll")]
     private static extern nint LocalFree(nint memory);
 
+    private const uint FileMapRead = 0x4, FileMapWrite = 0x2;
+    /// <summary>The size every Pageant client maps: a four-byte length, then the message.</summary>
+    private const int MaxMessage = 8192;
+
+    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Ansi, EntryPoint = "OpenFileMappingA")]
+    private static extern Microsoft.Win32.SafeHandles.SafeFileHandle OpenFileMapping(uint access, bool inherit, string name);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern nint MapViewOfFile(SafeHandle mapping, uint access, uint offsetHigh, uint offsetLow, nuint size);
+
+    [DllImport("kernel32.dll")]
+    private static extern bool UnmapViewOfFile(nint view);
+
+    /// <summary>
+    /// A client names its shared memory in a WM_COPYDATA message; the request is read from it and
+    /// the answer written back into it. Memory of another user is not touched. 1 answers, 0 fails.
+    /// </summary>
+    private nint OnMessage(nint hwnd, uint message, nint wParam, nint lParam)
+    {
+        if (message != WmCopyData) return DefWindowProc(hwnd, message, wParam, lParam);
+        var copy = Marshal.PtrToStructure<CopyData>(lParam);
+        if ((nuint)copy.Id != CopyDataId || copy.Size is <= 1 or > 256) return 0;
+        var name = Marshal.PtrToStringAnsi(copy.Data, copy.Size - 1);
+        using var mapping = OpenFileMapping(FileMapRead | FileMapWrite, false, name);
+        if (mapping.IsInvalid || !BelongsToUser(mapping)) return 0;
+        var view = MapViewOfFile(mapping, FileMapRead | FileMapWrite, 0, 0, 0);
+        if (view == 0) return 0;
+        try
+        {
+            var length = System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(Marshal.ReadInt32(view));
+            if (length is <= 0 or > MaxMessage - 4) return 0;
+            var request = new byte[length];
+            Marshal.Copy(view + 4, request, 0, length);
+            var answer = Handle(request);
+            if (answer.Length > MaxMessage - 4) return 0;
+            Marshal.WriteInt32(view, System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(answer.Length));
+            Marshal.Copy(answer, 0, view + 4, answer.Length);
+            return 1;
+        }
+        finally { UnmapViewOfFile(view); }
+    }
+
     public static PageantWindow? TryCreate(KeyAgent agent)
     {
         const string name = "Pageant";
