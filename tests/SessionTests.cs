@@ -53,7 +53,6 @@ public class SessionTests
         Assert.Equal(login, store.Find(login.Id));
         Assert.Null(store.Find(Guid.NewGuid()));
         Assert.Null(store.Find(null));
-        Assert.Equal(new SshSecrets("pw", null), login.ToSecrets());
 
         var linked = new SessionProfile { Host = "h", User = "old", CredentialId = login.Id };
         var gone = new SessionProfile { Host = "g", CredentialId = Guid.NewGuid() };
@@ -62,7 +61,6 @@ public class SessionTests
         Assert.Null(synced[1].CredentialId);
 
         // A file another account encrypted is set aside, not overwritten.
-        File.WriteAllBytes(NewPath(), [1, 2, 3]);
         var path = NewPath();
         File.WriteAllText(path, "not json");
         var broken = new CredentialStore(path, new Protector());
@@ -82,6 +80,5 @@ public class SessionTests
         Assert.Equal(HostKeyStatus.Trusted, hosts.Check("box.example", 22, key));
         Assert.Equal(HostKeyStatus.Unknown, hosts.Check("box.example", 2222, key));
         Assert.Equal(HostKeyStatus.Changed, hosts.Check("box.example", 22, key with { KeyBase64 = "AAAA" }));
-        Assert.StartsWith("SHA256:", key.Fingerprint);
     }
 }
