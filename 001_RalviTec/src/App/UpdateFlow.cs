@@ -36,7 +36,7 @@ internal static class UpdateFlow
             return true;
         }
         catch (OperationCanceledException) { return false; }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException or Win32Exception)
+        catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or UnauthorizedAccessException or Win32Exception)
         {
             status(T.S("update_failed"));
             return false;

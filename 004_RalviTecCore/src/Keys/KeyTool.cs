@@ -101,9 +101,8 @@ public static class KeyTool
     /// The key's private part in the order that both file formats share after the key type: the
     /// OpenSSH form when openSsh, else PuTTY's.
     /// </summary>
-    private static void WritePrivate(SshDataStream data, PrivateKeyFile file, bool openSsh)
+    private static void WritePrivate(SshDataStream data, PrivateKeyFile file, byte[] blob, bool openSsh)
     {
-        var blob = PublicBlob(file);
         var parts = new SshDataStream(blob);
         parts.ReadBinary(); // the type name
         switch (file.Key)
@@ -144,7 +143,7 @@ public static class KeyTool
         secret.Write(check);
         secret.Write(check);
         secret.Write(TypeOf(blob), Encoding.ASCII);
-        WritePrivate(secret, file, openSsh: true);
+        WritePrivate(secret, file, blob, openSsh: true);
         secret.Write(file.Key.Comment ?? "", Encoding.UTF8);
         // Padded with 1, 2, 3 … to the cipher's block.
         for (byte pad = 1; secret.Length % (encrypt ? 16 : 8) != 0; pad++) secret.WriteByte(pad);
@@ -194,7 +193,7 @@ public static class KeyTool
         var encryption = encrypt ? "aes256-cbc" : "none";
         var comment = file.Key.Comment ?? "";
         var secret = new SshDataStream(0);
-        WritePrivate(secret, file, openSsh: false);
+        WritePrivate(secret, file, blob, openSsh: false);
         if (encrypt) secret.Write(RandomNumberGenerator.GetBytes((16 - (int)secret.Length % 16) % 16));
         var plain = secret.ToArray();
 
