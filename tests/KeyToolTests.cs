@@ -59,4 +59,11 @@ public class KeyToolTests
         Assert.Equal(derived.Trim().Split(' ')[..2], Tool("ssh-keygen", "-y", "-f", Convert("ppk words")).Output.Trim().Split(' ')[..2]);
         using (var read = KeyTool.Open(Write(KeyTool.ToPpk(key, "")), null)) Assert.Equal(blob, KeyTool.PublicBlob(read));
     }
+
+    [Fact]
+    public void MissingFileOrNoKeyNeedsNoPassphrase()
+    {
+        Assert.False(KeyTool.NeedsPassphrase(Path.Combine(TestData.Folder, "missing-key")));
+        Assert.False(KeyTool.NeedsPassphrase(Write("no key at all")));
+    }
 }

@@ -18,7 +18,7 @@ public class TeamTests
         var credential = new Credential { Name = "ops", User = "admin", Password = "pw", KeyFile = "/home/me/.ssh/id", KeyPassphrase = "kp" };
         var jump = new SessionProfile { Name = "jump", Host = "jump.example", User = "admin", CredentialId = credential.Id, KeyFile = "/k" };
         var web = new SessionProfile { Name = "web", Host = "web.example", Port = 2222, User = "admin", JumpSessionId = jump.Id, Folder = "Prod" };
-        var db = new SessionProfile { Name = "db", Host = "db.example", User = "root" };
+        var db = new SessionProfile { Name = "db", Host = "db.example", User = "root", Tunnels = [new Tunnel(TunnelKind.Dynamic, 1080)] };
         var hosts = new KnownHosts(NewPath(".json"));
         var webKey = new HostKey("ssh-ed25519", Convert.ToBase64String(RandomNumberGenerator.GetBytes(51)));
         hosts.Trust(web.Host, web.Port, webKey);
@@ -42,7 +42,7 @@ public class TeamTests
         var sent = Assert.Single(team.Credentials);
         Assert.Equal(("admin", "pw", null, null), (sent.User, sent.Password, sent.KeyFile, sent.KeyPassphrase));
 
-        // Here: db as it was sent, web on another port, no jump host yet.
+        // Here: db as it was sent, with its tunnels, web on another port, no jump host yet.
         var localWeb = web with { Port = 22 };
         var import = new TeamImport(team, [localWeb, db], []);
         var states = import.Items.ToDictionary(i => i.Session.Id, i => i.State);

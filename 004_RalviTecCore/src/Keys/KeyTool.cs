@@ -42,11 +42,16 @@ public static class KeyTool
         catch (SshPassPhraseNullOrEmptyException) { return null; }
     }
 
-    /// <summary>Whether the file opens only with a passphrase.</summary>
+    /// <summary>Whether the file opens only with a passphrase. A file that fails to open for any
+    /// other reason, missing or no key, needs none: opening it fails later with its own message.</summary>
     public static bool NeedsPassphrase(string path)
     {
-        using var key = OpenPlain(path);
-        return key is null;
+        try
+        {
+            using var key = OpenPlain(path);
+            return key is null;
+        }
+        catch (Exception) { return false; }
     }
 
     /// <summary>"type base64 comment", the line of an authorized_keys or .pub file.</summary>

@@ -164,8 +164,9 @@ public sealed class TeamImport
         }
         var credential = CredentialFor(incoming, local, _credentials);
         // Same requires two things: merging yields an equal record, and the chosen credential is
-        // already in the local list by record equality.
-        var same = Merge(local, incoming, credential) == local
+        // already in the local list by record equality. Tunnels are set aside: Merge keeps the
+        // local ones, and record equality would compare the two lists by reference.
+        var same = Merge(local, incoming, credential) with { Tunnels = null } == local with { Tunnels = null }
             && (credential is null || _credentials.Contains(credential));
         return same ? TeamState.Same : TeamState.Changed;
     }
