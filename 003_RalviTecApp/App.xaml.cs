@@ -71,6 +71,6 @@ public partial class App : Application
         }
         else if (Trial.IsActive) Add("license_edition", T.S("trial_left", Trial.DaysLeft));
         else Add("license_edition", T.S("license_free", ConnectionSlots.FreeLimit));
-        InfoWindow.Open(owner, "RalviTec", "Assets/ralvitec.ico", T.S("about_text"), details);
+        InfoWindow.Open(owner, "RalviTec", "Assets/ralvitec.ico", T.S("about_text"), details, afterInstall: () => Current.Shutdown());
     }
 }

@@ -32,6 +32,8 @@ public class LicensingTests
         Assert.Equal(LicenseStatus.Invalid, Check(forged[..(dot - 2)] + (forged[dot - 2] == 'A' ? 'B' : 'A') + forged[(dot - 1)..]).Status);
         var expired = LicenseCodec.Issue(license with { Expires = today.AddDays(-1) }, forger);
         File.WriteAllText(path, expired);
+        Assert.Equal(LicenseStatus.Invalid, manager.Install(forged).Status);
+        Assert.Equal(expired, File.ReadAllText(path));
         var expiring = new LicenseManager(path, Check);
         expiring.Load();
         Assert.Equal(LicenseStatus.Expired, expiring.Current!.Status);

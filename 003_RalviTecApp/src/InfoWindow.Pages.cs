@@ -66,13 +66,15 @@ internal partial class InfoWindow
     }
 
     /// <summary>Opens the window for a program that needs no licence.</summary>
-    public static void OpenFree(Window? owner, string name, string icon, string description, UpdateInfo? update = null) =>
-        Open(owner, name, icon, description, [], update);
+    public static void OpenFree(Window? owner, string name, string icon, string description, UpdateInfo? update = null,
+        Action? afterInstall = null) =>
+        Open(owner, name, icon, description, [], update, afterInstall);
 
+    /// <summary>afterInstall runs once an update's installer has started; the callers close their program there.</summary>
     public static InfoWindow Open(Window? owner, string name, string icon, string description,
-        IReadOnlyList<KeyValuePair<string, string>> details, UpdateInfo? update = null)
+        IReadOnlyList<KeyValuePair<string, string>> details, UpdateInfo? update = null, Action? afterInstall = null)
     {
-        var window = new InfoWindow(owner, name, icon, description, details, update);
+        var window = new InfoWindow(owner, name, icon, description, details, update) { AfterInstall = afterInstall ?? (() => { }) };
         window.Show();
         return window;
     }

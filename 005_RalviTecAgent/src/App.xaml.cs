@@ -205,7 +205,7 @@ public partial class App : Application
     }
 
     public void ShowAbout() => InfoWindow.OpenFree(_window, "RalviTecAgent",
-        "Assets/agent.ico", T.S("agent_about"), Update);
+        "Assets/agent.ico", T.S("agent_about"), Update, Shutdown);
 
     // checked at startup (1 minute in, off the launch) and every few hours while running
     private void StartUpdateChecks()

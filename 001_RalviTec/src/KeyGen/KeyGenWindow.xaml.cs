@@ -110,7 +110,8 @@ public partial class KeyGenWindow : Window
     }
 
     internal void OnAbout(object sender, RoutedEventArgs e) =>
-        App.InfoWindow.OpenFree(this, "GrabKEYgen", "Assets/keygen.ico", T.S("keygen_about"));
+        App.InfoWindow.OpenFree(this, "GrabKEYgen", "Assets/keygen.ico", T.S("keygen_about"),
+            afterInstall: () => Application.Current.Shutdown());
 
     private void OnCopy(object sender, RoutedEventArgs e) => WindowsClipboard.Set(PublicBox.Text);
 
