@@ -101,6 +101,19 @@ public class TeamTests
     }
 
     [Fact]
+    public void ForwardingChoiceOfOneServerIsKeptOnceAsAnException()
+    {
+        var server = Guid.NewGuid();
+        var off = Source("inv", "reader", "").WithForwarding(server, false);
+        Assert.False(off.Forwards(server));
+        Assert.True(off.Forwards(Guid.NewGuid()));
+        Assert.Empty(off.WithForwarding(server, true).ForwardExceptions);
+        var only = (off with { ForwardAgent = false }).WithForwarding(server, true).WithForwarding(server, true);
+        Assert.Equal([server], only.ForwardExceptions);
+        Assert.False(only.Forwards(Guid.NewGuid()));
+    }
+
+    [Fact]
     public void ColumnDetectorMapsHeadersAndCells()
     {
         var rows = new ServerRows(["id", "Bezeichnung", "IP-Adresse", "ssh_port", "Passwort", "Umgebung", "col7"],

@@ -227,7 +227,7 @@ public sealed class SessionView : Grid, IDisposable
             // The panel is only created while connected. Once it exists, it can be toggled even
             // when disconnected.
             if (!_connected) return;
-            _files = new FilePanel(() => _connected ? _route : null, AskUser);
+            _files = new FilePanel(() => _connected ? _route : null, AskUser, FindWorkingDirectory());
             _files.CloseRequested += HideFiles;
             var split = new GridSplitter { Width = 5, HorizontalAlignment = HorizontalAlignment.Center };
             Grid.SetColumn(split, 1);
