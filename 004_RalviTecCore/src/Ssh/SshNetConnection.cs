@@ -25,6 +25,8 @@ public sealed class SshNetConnection : ISshConnection, ITerminalConnection, IDis
     private readonly SshRoute _route;
     private readonly ManualResetEventSlim _ended = new();
     private readonly SemaphoreSlim _portRequests = new(1);
+    // The client's list of forwarded ports is not thread-safe; tunnels start and stop in parallel.
+    private readonly Lock _ports = new();
     private readonly CancellationTokenSource _forwarding = new();
     private SshClient? _client;
     private ShellStream? _shell;
@@ -199,15 +201,15 @@ public sealed class SshNetConnection : ISshConnection, ITerminalConnection, IDis
         {
             // The port is added to the client before it is started, and removed again if starting
             // fails.
-            client.AddForwardedPort(port);
+            lock (_ports) client.AddForwardedPort(port);
             try { port.Start(); }
-            catch { client.RemoveForwardedPort(port); port.Dispose(); throw; }
+            catch { lock (_ports) client.RemoveForwardedPort(port); port.Dispose(); throw; }
         }).ConfigureAwait(false);
 
         // Disposing the returned object stops this tunnel only; the connection stays up.
         return new Cleanup(() =>
         {
-            client.RemoveForwardedPort(port);
+            lock (_ports) client.RemoveForwardedPort(port);
             port.Dispose();
         });
     }
