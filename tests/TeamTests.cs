@@ -79,7 +79,7 @@ public class TeamTests
         var read = ImportFile.Read(file, "source password");
         Assert.Null(read.Team);
         var incoming = Assert.Single(read.Sources!);
-        Assert.Equal(("inventory 2", "", 60), (incoming.Name, incoming.Password, incoming.SyncMinutes));
+        Assert.Equal(("inventory 2", "", 60, false), (incoming.Name, incoming.Password, incoming.SyncMinutes, incoming.ForwardAgent));
 
         var merged = Assert.Single(SourceFile.Merge([local], read.Sources!));
         Assert.Equal(("inventory 2", "local pw", 15, false), (merged.Name, merged.Password, merged.SyncMinutes, merged.ForwardConfirm));

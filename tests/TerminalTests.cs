@@ -21,6 +21,11 @@ public class TerminalTests
         Assert.Equal("heXlo", Row(t, 0));
         Assert.Equal("mYre", Row(t, 2));
         Assert.Equal((2, 2), (t.CursorRow, t.CursorCol));
+
+        var full = new TerminalEmulator(4, 3);
+        full.Feed("abcd\u001bEef");
+        Assert.Equal("abcd\nef", full.GetScreenText());
+        Assert.False(full.GetLine(0).Wrapped);
     }
 
     [Fact]

@@ -82,12 +82,13 @@ public sealed class TunnelSet
 
     /// <summary>Only detaches if this host is still the attached one — a stale session's Dispose must not
     /// rip the tunnels off a newer session that attached in between.</summary>
-    public void Detach(ITunnelHost host) { lock (_lock) { if (_host != host) return; } SetHost(null); }
+    public void Detach(ITunnelHost host) => SetHost(null, host);
 
-    private void SetHost(ITunnelHost? host)
+    private void SetHost(ITunnelHost? host, ITunnelHost? attached = null)
     {
         lock (_lock)
         {
+            if (attached is not null && _host != attached) return;
             _host = host;
             foreach (var e in _entries) e.Error = null;
         }

@@ -60,7 +60,7 @@ public static class SourceFile
     {
         CredentialId = null,
         SyncMinutes = ServerSync.DefaultMinutes,
-        ForwardAgent = true,
+        ForwardAgent = false,
         ForwardConfirm = true,
         ForwardExceptions = [],
     };

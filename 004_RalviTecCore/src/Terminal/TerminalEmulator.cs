@@ -396,8 +396,8 @@ public sealed class TerminalEmulator : IVtHandler
         {
             case '7': SaveCursor(); break;
             case '8': RestoreCursor(); break;
-            case 'D': LineFeed(); break;
-            case 'E': CursorCol = 0; LineFeed(); break;
+            case 'D': _pendingWrap = false; LineFeed(); break;
+            case 'E': CursorCol = 0; _pendingWrap = false; LineFeed(); break;
             case 'H': _tabs[CursorCol] = true; break;
             case 'M': // reverse index: up one, scrolling the region when it is already at the top
                 _pendingWrap = false;
