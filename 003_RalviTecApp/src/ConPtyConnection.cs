@@ -48,6 +48,7 @@ internal sealed partial class ConPtyConnection : ITerminalConnection
         }
         catch
         {
+            _input.Dispose();
             _output.Dispose();
             CloseConsole();
             throw;

@@ -40,10 +40,10 @@ public partial class DatabaseDialog
 		var credentials = new List<Credential> { new() { Id = Guid.Empty, Name = T.S("credential_none") } };
 		try
 		{
-			// Both loads share one try, so unreadable credentials also leave the source list
-			// empty.
-			credentials.AddRange(App.Credentials.Load().OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase));
+			// Sources load first, so unreadable credentials do not leave the list empty for a save
+			// to overwrite; an unreadable source file is set aside by Save.
 			_all = App.ServerSources.Load();
+			credentials.AddRange(App.Credentials.Load().OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase));
 		}
 		catch (CryptographicException)
 		{

@@ -32,6 +32,8 @@ float _dip = 1;
 /// <summary>Lines scrolled back into history; 0 = showing the live display.</summary>
 int _scroll;
 long _lastTotal;
+/// <summary>Wheel delta not yet turned into whole lines, so small touchpad steps add up.</summary>
+int _wheel;
 
 Pos? _selStart;
 Pos? _selEnd;
@@ -554,7 +556,9 @@ protected override void OnMouseWheel(MouseWheelEventArgs e)
 {
 	// One wheel notch (120) scrolls 3 lines. On the alternate screen the wheel sends arrow keys to
 	// this session only, without resetting scroll.
-	int lines = e.Delta * 3 / 120;
+	_wheel += e.Delta * 3;
+	int lines = _wheel / 120;
+	_wheel -= lines * 120;
 	bool alternate, application;
 	lock (_terminal.Sync)
 	{
@@ -712,11 +716,10 @@ public void Paste(string text)
 		// Trailing line breaks are dropped. Text that still holds one needs confirmation before it
 		// is sent.
 		var trimmed = text.TrimEnd('\r', '\n');
-		if (!trimmed.AsSpan().ContainsAny('\r', '\n'))
-			text = trimmed;
-		else if (!Notice.Confirm(Window.GetWindow(this), T.S("paste_warning"),
+		if (trimmed.AsSpan().ContainsAny('\r', '\n') && !Notice.Confirm(Window.GetWindow(this), T.S("paste_warning"),
 			NoticeKind.Warning, T.S("paste"), text.Trim('\r', '\n')))
 			return;
+		text = trimmed;
 		// Text made up only of line breaks trims to nothing and is not sent.
 		if (text.Length == 0)
 			return;
