@@ -79,7 +79,7 @@ public partial class KeyGenWindow : Window
 
         // The entropy field fills up with mouse movement; its bytes go into the key generation.
         GenerateButton.IsEnabled = OpenButton.IsEnabled = SavePanel.IsEnabled = CopyButton.IsEnabled = false;
-        PublicBox.Text = FingerprintBox.Text = MessageText.Text = "";
+        MessageText.Text = "";
         GenerateButton.Content = T.S("entropy_skip");
         Entropy.Start();
         // The button stays disabled for 700 ms so a double click does not skip collection at once.
