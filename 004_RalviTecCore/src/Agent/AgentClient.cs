@@ -40,7 +40,7 @@ public sealed class AgentClient
         // The first agent that lists at least one key wins, and lists are not merged. Our pipe is
         // opened for the current user only; the other is checked by owner on Windows.
         var clients = new[] { new AgentClient(AgentPipeServer.DefaultName, true),
-                              new AgentClient("openssh-ssh-agent", false) };
+                              new AgentClient(AgentPipeServer.OpenSshName, false) };
         foreach (var client in clients)
             try
             {
@@ -66,8 +66,8 @@ public sealed class AgentClient
         try
         {
             // The request carries only the extension name, and the reply is read like a key list.
-            return (client, client.List(new WireWriter(27)
-                .Bytes(Encoding.ASCII.GetBytes("released-keys@fenreno.net")).ToArray()));
+            return (client, client.List(new WireWriter(AgentMessage.Extension)
+                .Bytes(Encoding.ASCII.GetBytes(AgentMessage.ReleasedKeys)).ToArray()));
         }
         catch (Exception ex) when (ex is System.IO.IOException or TimeoutException
             or UnauthorizedAccessException or FormatException)
@@ -85,16 +85,16 @@ public sealed class AgentClient
         var agent = new AgentClient(AgentPipeServer.DefaultName, true);
         // Waits up to five minutes, against three seconds for a lookup. Failures here are not
         // caught and reach the caller.
-        byte[] reply = agent.Request(new WireWriter(27)
-            .Bytes(Encoding.ASCII.GetBytes("web-login@fenreno.net")).Bytes(json).ToArray(), TimeSpan.FromMinutes(5));
-        // Any first byte other than 6 counts as a refusal.
-        return reply[0] == 6
+        byte[] reply = agent.Request(new WireWriter(AgentMessage.Extension)
+            .Bytes(Encoding.ASCII.GetBytes(AgentMessage.WebLogin)).Bytes(json).ToArray(), TimeSpan.FromMinutes(5));
+        // Any first byte other than Success counts as a refusal.
+        return reply[0] == AgentMessage.Success
             ? new WireReader(reply.AsSpan(1)).Bytes() : null;
     }
 
     public IPrivateKeySource[] ListKeys()
     {
-        return List(new byte[] { 11 })
+        return List([AgentMessage.RequestIdentities])
             .Select(k => new RemoteKey(this, k))
             .ToArray();
     }
@@ -104,7 +104,7 @@ public sealed class AgentClient
         // A lookup must not hang.
         var reply = Request(request, TimeSpan.FromSeconds(3));
         // A reply of any other type is taken as no keys.
-        if (reply[0] != 12)
+        if (reply[0] != AgentMessage.Identities)
             return [];
         var wire = new WireReader(reply.AsSpan(1));
         var keys = new List<AgentIdentity>();
@@ -168,9 +168,9 @@ public sealed class AgentClient
 
     private byte[] Sign(byte[] blob, byte[] data, uint flags)
     {
-        var reply = Forward(new WireWriter(13).Bytes(blob).Bytes(data).UInt32(flags).ToArray());
+        var reply = Forward(new WireWriter(AgentMessage.SignRequest).Bytes(blob).Bytes(data).UInt32(flags).ToArray());
         // A refusal becomes an authentication failure, never an empty signature.
-        if (reply[0] != 14)
+        if (reply[0] != AgentMessage.SignResponse)
             throw new SshAuthenticationException("The agent refused to use the key.");
         return new WireReader(reply.AsSpan(1)).Bytes();
     }
@@ -182,13 +182,13 @@ public sealed class AgentClient
         {
             Client = client;
             Identity = identity;
-            // An RSA key offers the SHA-2 signatures, rsa-sha2-512 first, and flags 4 and 2 select
-            // those hashes. Other types sign under their own name with no flags.
+            // An RSA key offers the SHA-2 signatures, rsa-sha2-512 first, and the RFC 8332 flags
+            // select those hashes. Other types sign under their own name with no flags.
             HostKeyAlgorithms = KeyTool.TypeOf(identity.Blob) switch
             {
                 "ssh-rsa" => [
-                    new RemoteAlgorithm("rsa-sha2-512", this, 4),
-                    new RemoteAlgorithm("rsa-sha2-256", this, 2)],
+                    new RemoteAlgorithm("rsa-sha2-512", this, AgentMessage.RsaSha512),
+                    new RemoteAlgorithm("rsa-sha2-256", this, AgentMessage.RsaSha256)],
                 var type => [new RemoteAlgorithm(type, this, 0)],
             };
         }

@@ -15,11 +15,6 @@ namespace RalviTec.Core.Agent;
 /// </summary>
 public sealed class KeyAgent(Func<AgentKey, bool> confirm, Func<AgentKey, PrivateKeyFile?>? unlock = null)
 {
-	// SSH_AGENT_SUCCESS
-	private const byte Success = 6;
-	// SSH_AGENT_RSA_SHA2_256 and SSH_AGENT_RSA_SHA2_512
-	private const uint RsaSha256 = 2, RsaSha512 = 4;
-
 	private readonly Lock _lock = new();
 	private readonly List<AgentKey> _keys = [];
 
@@ -76,11 +71,11 @@ public sealed class KeyAgent(Func<AgentKey, bool> confirm, Func<AgentKey, Privat
 		var r = new WireReader(body);
 		switch (Encoding.UTF8.GetString(r.Bytes()))
 		{
-			case "released-keys@fenreno.net":
+			case AgentMessage.ReleasedKeys:
 				return ListKeys([.. Keys.Where(k => k.Released)]);
 			// Without a WebLogin set, this falls through to a failure reply.
-			case "web-login@fenreno.net" when WebLogin is { } login:
-				return new WireWriter(Success).Bytes(Encoding.UTF8.GetBytes(login.Handle(r.Bytes()))).ToArray();
+			case AgentMessage.WebLogin when WebLogin is { } login:
+				return new WireWriter(AgentMessage.Success).Bytes(Encoding.UTF8.GetBytes(login.Handle(r.Bytes()))).ToArray();
 		}
 		return [AgentMessage.Failure];
 	}
@@ -111,8 +106,8 @@ public sealed class KeyAgent(Func<AgentKey, bool> confirm, Func<AgentKey, Privat
 	/// </summary>
 	internal byte[]? SignConfirmed(AgentKey key, byte[] data)
 	{
-		// Flag 4 asks for rsa-sha2-512 from an RSA key. Other key types ignore it.
-		try { return Sign(key, data, RsaSha512, true); }
+		// The flag asks for rsa-sha2-512 from an RSA key. Other key types ignore it.
+		try { return Sign(key, data, AgentMessage.RsaSha512, true); }
 		catch (Exception e) when (e is SshException or ObjectDisposedException or CryptographicException)
 		{ return null; }
 	}
@@ -121,8 +116,8 @@ public sealed class KeyAgent(Func<AgentKey, bool> confirm, Func<AgentKey, Privat
 	{
 		// SHA-512 when the client offers it, else SHA-256: SHA-1 only when the client chose it.
 		var algorithm = key.Type != "ssh-rsa" ? key.Type
-			: (flags & RsaSha512) != 0 ? "rsa-sha2-512"
-			: (flags & RsaSha256) != 0 ? "rsa-sha2-256" : "ssh-rsa";
+			: (flags & AgentMessage.RsaSha512) != 0 ? "rsa-sha2-512"
+			: (flags & AgentMessage.RsaSha256) != 0 ? "rsa-sha2-256" : "ssh-rsa";
 		// The confirm-before-use setting, and common sense: an SHA-1 signature from a key
 		// that can make better ones shouldn't be handed out by a stray process.
 		bool ask = !confirmed && (key.Confirm || algorithm == "ssh-rsa");
