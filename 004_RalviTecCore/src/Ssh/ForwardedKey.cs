@@ -4,11 +4,11 @@ using Renci.SshNet;
 
 namespace RalviTec.Core.Ssh;
 
-// 転送する鍵。公開鍵と名前、エージェント要求を処理する関数を組にして渡す。
+// A key to forward: its public blob and name, paired with the function that handles agent requests for it.
 internal sealed record ForwardedKey(byte[] Blob, string Name, Func<byte[], byte[]> Handle)
 {
-    // ログインに使った鍵を探す。鍵ファイルならその鍵だけを持つエージェントを作り、
-    // エージェント経由なら署名に使った鍵の要求をそのエージェントへ回す。
+    // The key the login used. A key file gets an agent that holds only that key; a login through
+    // an agent passes the requests for the key that signed on to that agent.
     public static ForwardedKey? Find(ConnectionInfo info, string? path)
     {
         foreach (var method in info.AuthenticationMethods.OfType<PrivateKeyAuthenticationMethod>())
@@ -35,7 +35,7 @@ internal sealed record ForwardedKey(byte[] Blob, string Name, Func<byte[], byte[
         return null;
     }
 
-    // 見つかったエージェントの鍵をすべて、そのエージェントへ要求を回す形で並べる。
+    // Lists every key our agent releases, each passing its requests on to that agent.
     public static IReadOnlyList<ForwardedKey> FindReleased()
     {
         // Every key shares the same client, so all requests go to that one agent.

@@ -35,17 +35,17 @@ public static class ServerDatabase
 
     public static async Task<ServerList> LoadAsync(ServerSource source, CancellationToken cancel = default)
     {
-        // Nur die im Schema zugeordneten Spalten werden abgefragt; Passwortspalten verlassen den Zielhost gar nicht erst.
+        // Only the columns the mapping assigns are queried, so password columns never leave the database host.
         var rows = await ReadAsync(source, [.. source.Columns.Values.Distinct()], MaxServers, cancel).ConfigureAwait(false);
         return new ServerList(source.Id, DateTime.Now, rows.Truncated,
             ServerTable.Build(source, rows));
     }
 
-    // Identifier nicht parametrisierbar: Tabelle und Spalten werden einzeln gequotet.
+    // Identifiers cannot be parameters, so the table and each column are quoted one by one.
     static async Task<ServerRows> ReadAsync(ServerSource source, IReadOnlyCollection<string> wanted,
         int limit, CancellationToken cancel)
     {
-        // Eine freie Abfrage muss ein einzelnes SELECT sein; gelesen werden nur die erlaubten Spalten ihres Ergebnisses.
+        // A free query must be a single SELECT, and only the allowed columns of its result are read.
         if (source.Query is { } query && !IsSingleSelect(query))
             throw new ArgumentException(Texts.Get("db_single_select"));
         var target = source.Query is { } selectQuery
@@ -119,8 +119,8 @@ public static class ServerDatabase
         return text.Length > MaxText ? text[..MaxText] : text;
     }
 
-    // MySqlConnector reicht varbinary/tinyblob aus dem Textprotokoll als Byte-Feld durch. Ein Host-Feld
-    // ist texttypisch und bleibt UTF-8, vier bzw. sechzehn Nicht-Text-Bytes werden aber als IPv4/IPv6 gelesen.
+    // MySqlConnector passes varbinary and tinyblob from the text protocol on as byte arrays. A host
+    // field is usually text and stays UTF-8, but four or sixteen non-text bytes are read as IPv4 or IPv6.
     static string ReadText(object value) => value switch
     {
         DBNull => "",

@@ -7,13 +7,11 @@ using RalviTec.Core.Terminal;
 
 namespace RalviTec.Core.Team;
 
-// チームファイルの暗号化: PasswordFile の認証付き形式をパスワードで使う。
-// パスワードを知る者へ配ることが目的で、独自の暗号学的防御を足すものではない。
+// Team file encryption: PasswordFile's authenticated format, keyed by a password. It is meant for
+// handing the file to whoever knows the password, and adds no cryptographic defence of its own.
 public static class TeamFile
 {
-    /// <summary>
-    /// Kept under the 64 MiB limit at 44.
-    /// </summary>
+    /// <summary>The file name extension of a team file.</summary>
     public const string Extension = ".gshteam";
     public const int MinPasswordLength = 10;
 
@@ -49,7 +47,7 @@ public static class TeamFile
         return Decrypt(File.ReadAllBytes(path), password);
     }
 
-    // 渡されるのは認証済みの復号結果だけだが、中身は配った側の物なので Clean で整える。
+    // Only authenticated plaintext arrives here, but its content is the sender's, so Clean tidies it.
     internal static TeamBundle Parse(ReadOnlySpan<byte> json)
     {
         TeamBundle? bundle;
@@ -68,9 +66,9 @@ public static class TeamFile
 
     static TeamBundle Clean(TeamBundle? bundle)
     {
-        // 取り込む項目: 接続先のホストとポート、名前、ユーザー名、資格情報とその割り当て、ホスト鍵。
-        // 落とす項目: 鍵ファイルのパス、鍵のパスフレーズ、トンネル定義。
-        // 端末の種類は既知の物だけを通す。
+        // Taken in: each destination's host and port, name and user name, the credentials and
+        // their assignment, and the host keys. Dropped: key file paths, key passphrases and tunnel
+        // definitions. Only known terminal types pass.
         return new TeamBundle(
             (bundle?.Sessions ?? []).Where(s => s is
             {
@@ -82,8 +80,8 @@ public static class TeamFile
                 User: not null,
                 Port: > 0 and <= 65535
             }
-            // 制御文字や空白、方向制御文字を含むアドレスは、表示と実際の接続先を
-            // 食い違わせられるため受け付けない。
+            // An address with control characters, white space or direction marks could show one
+            // destination and connect to another, so it is refused.
             && !s.Host.Any(c => char.IsControl(c) || char.IsWhiteSpace(c) || LocalName.IsDirectionMark(c)))
                 .DistinctBy(s => s.Id)
                 .Select(s => s with
@@ -92,9 +90,9 @@ public static class TeamFile
                     User = ServerTable.Clean(s.User, 100),
                     KeyFile = null,
                     Tunnels = null,
-                    // 取り込んだ接続先ではエージェント転送のたびに確認を求める。
+                    // An imported destination asks before every agent forwarding.
                     ForwardConfirm = true,
-                    // 既知の端末種別だけを通し、それ以外は既定に戻す。
+                    // Only known terminal types pass; any other falls back to the default.
                     TerminalType = TerminalType.All.Contains(s.TerminalType) ? s.TerminalType : null
                 }).ToList(),
             (bundle?.Credentials ?? [])
@@ -107,7 +105,7 @@ public static class TeamFile
                     KeyFile = null,
                     KeyPassphrase = null
                 }).ToList(),
-            // 方式が無い鍵や Base64 として読めない鍵は落とす。
+            // Keys without an algorithm or whose data is not valid Base64 are dropped.
             (bundle?.HostKeys ?? []).Where(k => k.Value is
             {
                 // Decoded Base64 is never longer than its input, so a buffer of blob.Length always
@@ -120,11 +118,11 @@ public static class TeamFile
     }
 }
 
-// 取り込む前に並べて比べる。既存との差を見えるようにして、受け入れ先を利用者が選ぶ。
+// Compared side by side before the import, so the user sees what differs from the local list and chooses what to take.
 public sealed record TeamItem(
     SessionProfile Session, TeamState State, string? OldAddress = null);
 
-// 突き合わせは手元の一覧の写しで行い、Apply は取り込み後の一覧を返す。
+// The comparison works on copies of the local lists, and Apply returns the lists after the import.
 public sealed class TeamImport
 {
     readonly TeamBundle _bundle;
@@ -147,7 +145,7 @@ public sealed class TeamImport
         {
             var local = _sessions.Find(l => l.Id == s.Id);
             return new TeamItem(s, StateOf(s),
-                // 接続先が変わるときだけ元のアドレスを添える。
+                // The old address is added only when the destination changes.
                 local is not null && !IsSameHost(local, s) ? local.Address : null);
         }));
         // States are fixed here. Apply reuses them for ordering even after its own working lists
@@ -171,7 +169,7 @@ public sealed class TeamImport
         return same ? TeamState.Same : TeamState.Changed;
     }
 
-    // 取り込みで使う資格情報を決める。届いた物が手元に無ければそのまま使う。
+    // The credential the import uses. One that is not in the local list is used as it arrived.
     Credential? CredentialFor(SessionProfile incoming, SessionProfile? local, List<Credential> current)
     {
         if (incoming.CredentialId is not { } id
@@ -183,8 +181,8 @@ public sealed class TeamImport
         {
             return fresh;
         }
-        // 同じ接続先で同じ資格情報を使っているなら届いた物へ寄せ、
-        // ユーザー名が同じなら手元の鍵とパスフレーズを残す。
+        // The same destination with the same credential follows the incoming one, keeping the
+        // local key and passphrase when the user name is the same.
         if (local is not null && IsSameHost(local, incoming) && local.CredentialId == id)
         {
             // A different user means the local key and passphrase belong to another account, so
@@ -195,13 +193,13 @@ public sealed class TeamImport
             }
             return fresh with
             {
-                // 届いたパスワードが無ければ手元の物を残す。
+                // Without an incoming password the local one is kept.
                 Password = fresh.Password ?? own.Password,
                 KeyFile = own.KeyFile,
                 KeyPassphrase = own.KeyPassphrase
             };
         }
-        // それ以外は手元の物が届いた物と一致しているときだけ使う。
+        // Otherwise the local credential is used only when it matches the incoming one.
         if (!KnowsPassword(own))
         {
             // With null, Merge decides the assignment without applying any credential.
@@ -214,13 +212,13 @@ public sealed class TeamImport
         => _bundle.Credentials.Find(c => c.Id == local.Id) is { } remote
             && remote.User == local.User && remote.Password == local.Password;
 
-    // 接続先 (host:port) が同じか。ホスト名の大文字小文字は区別しない。
+    // Whether the destination (host:port) is the same; host names compare without case.
     static bool IsSameHost(SessionProfile a, SessionProfile b)
         => a.Host.Equals(b.Host, StringComparison.OrdinalIgnoreCase) && a.Port == b.Port;
 
-    // 利用者ごとの設定（フォルダ、トンネル、エージェント転送）は手元の物を残す。
-    // 接続先が変わるときは転送の確認を求め、鍵ファイルと資格情報の割り当てを外す。
-    // ユーザー名が変わるときは資格情報の割り当てだけを外す。
+    // Each user's own settings (folder, tunnels, agent forwarding) stay as they are locally. A new
+    // destination asks before forwarding again and drops the key file and the credential link; a
+    // new user name drops only the credential link.
     static SessionProfile Merge(SessionProfile local, SessionProfile incoming, Credential? credential)
     {
         // Changing either host or port counts as a new destination.
@@ -231,11 +229,11 @@ public sealed class TeamImport
             Tunnels = local.Tunnels,
             ForwardAgent = local.ForwardAgent,
             ForwardConfirm = local.ForwardConfirm || changed,
-            // 端末の種類は届いた物に従う。
+            // The terminal type follows the incoming profile.
         };
         if (credential is not null)
         {
-            // 資格情報があればそれを当てはめる。
+            // A credential, when there is one, is applied.
             return credential.ApplyTo(incoming);
         }
         if (changed)
@@ -260,7 +258,7 @@ public sealed class TeamImport
         };
     }
 
-    // 選んだ接続が踏み台として使う接続は、手元に無ければ一緒に取り込む。
+    // The jump hosts a chosen connection goes through are imported with it when they are not local.
     public (List<SessionProfile> Sessions, List<Credential> Credentials, List<SessionProfile> Merged)
         Apply(IEnumerable<Guid> chosen)
     {
@@ -320,7 +318,7 @@ public sealed class TeamImport
         return (CredentialStore.Sync(sessions, credentials), credentials, merged);
     }
 
-    // 取り込んだ接続先のうち、まだホスト鍵を知らないものにだけ配られた鍵を信頼として加える。
+    // The shared host keys are trusted only for imported destinations whose host key is not yet known.
     public void TrustHosts(KnownHosts knownHosts, IEnumerable<SessionProfile> imported)
     {
         foreach (var s in imported)
