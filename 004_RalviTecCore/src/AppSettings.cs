@@ -7,7 +7,7 @@ using RalviTec.Core.Updates;
 namespace RalviTec.Core;
 
 /// <summary>Everything the user has configured, persisted as settings.json.</summary>
-/// <remarks>Immutable, with "with" copies.Normalization happens at load, not in the setters.</remarks>
+/// <remarks>Immutable, with "with" copies. Normalization happens at load, not in the setters.</remarks>
 public sealed record AppSettings
 {
 	private static readonly JsonSerializerOptions Json = new()
@@ -43,9 +43,7 @@ public sealed record AppSettings
 				: new AppSettings();
 			// Clamps to the first and last sizes in FontSizes, so a stored 40 loads as 28 and 3 as
 			// 10; sizes between the listed ones, such as 17, are not snapped to the list.
-			var normalised = settings with { FontSize = Math.Clamp(settings.FontSize, FontSizes[0], FontSizes[^1]) };
-
-			return normalised;
+			return settings with { FontSize = Math.Clamp(settings.FontSize, FontSizes[0], FontSizes[^1]) };
 		}
 		catch (JsonException)
 		{

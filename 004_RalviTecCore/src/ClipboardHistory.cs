@@ -32,16 +32,16 @@ public sealed class Clip(string text, long order)
 /// <summary>The copies the user can paste back: recent first, bounded, never empty lines or duplicates.</summary>
 public sealed class ClipboardHistory
 {
-	private int limit;
-	private long maxCharacters;
+	private readonly int _maxEntries;
+	private readonly long _maxCharacters;
 	private long _counter;
 
 	public ObservableCollection<Clip> Entries { get; }
 
 	public ClipboardHistory(int maxEntries = 50, long maxCharacters = 100_000_000)
 	{
-		limit = maxEntries;
-		this.maxCharacters = maxCharacters;
+		_maxEntries = maxEntries;
+		_maxCharacters = maxCharacters;
 		Entries = [];
 	}
 
@@ -58,7 +58,7 @@ public sealed class ClipboardHistory
 		// The counter rises on every add, so Join can put clips back in copy order.
 		Entries.Insert(0, new Clip(text, ++_counter));
 		// Count > 1 keeps the newest clip even when it alone exceeds maxCharacters.
-		while (Entries.Count > 1 && (Entries.Count > limit || Entries.Sum(c => (long)c.Text.Length) > maxCharacters))
+		while (Entries.Count > 1 && (Entries.Count > _maxEntries || Entries.Sum(c => (long)c.Text.Length) > _maxCharacters))
 			Entries.RemoveAt(Entries.Count - 1);
 	}
 

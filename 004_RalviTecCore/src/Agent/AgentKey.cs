@@ -14,7 +14,7 @@ public sealed class AgentKey : IDisposable
 	public const KeyRetention DefaultRetention = KeyRetention.Hours8;
 
 	private readonly TimeProvider _clock;
-	private Renci.SshNet.PrivateKeyFile? _key;
+	private PrivateKeyFile? _key;
 	private KeyRetention? _retention;
 	private long _unlockedAt;
 	private bool _disposed;

@@ -41,7 +41,7 @@ public sealed class CredentialStore(string path, ISecretProtector protector) : E
 {
     /// <summary>The credential with that id, or null when it's been deleted (the stale link to unhook,
     /// as <see cref="Sync"/> does).</summary>
-    public Credential? Find(Guid? id) => id is { } id2 ? Load().Find(c => c.Id == id2) : null;
+    public Credential? Find(Guid? id) => id is { } wanted ? Load().Find(c => c.Id == wanted) : null;
 
     /// <summary>Copies every linked credential's current login into its sessions. Pure: returns copies to
     /// save back (a changed session is a new value) and unhooks links that no longer resolve.</summary>

@@ -135,9 +135,7 @@ public sealed class SshNetConnection : ISshConnection, ITerminalConnection, IDis
     {
         var agent = _agent;
         if (agent == null || _forwarding.IsCancellationRequested) return null;
-        var names = new List<string>();
-        names.AddRange((await Blocking.Run(agent.FindKeys).ConfigureAwait(false)).Select(k => SshRoute.CleanPrompt(k.Name)));
-        return names;
+        return (await Blocking.Run(agent.FindKeys).ConfigureAwait(false)).Select(k => SshRoute.CleanPrompt(k.Name)).ToList();
     }
 
     /// <summary>The working directory the shell is in, or <c>null</c> when it

@@ -60,12 +60,12 @@ internal sealed class SshRoute : IDisposable
         var port = target.Port;
         for (var i = 0; i < hops.Count - 1; i++)
         {
-            var sock = await Login(hops[i], host, port, info => new SshClient(info), ct)
+            var jump = await Login(hops[i], host, port, info => new SshClient(info), ct)
                 .ConfigureAwait(false);
             var next = hops[i + 1].Profile;
             // Port 0 lets the system pick a free local port, read back after Start.
             var tunnel = new ForwardedPortLocal("127.0.0.1", 0, next.Host, (uint)next.Port);
-            sock.AddForwardedPort(tunnel);
+            jump.AddForwardedPort(tunnel);
             tunnel.Start();
             // The next hop is reached through this tunnel: with hops A, B, C, B is reached via A's
             // local port and C via B's.

@@ -65,9 +65,7 @@ public sealed class TunnelSet
             if (entries.Count <= 0)
                 return null;
 
-            List<Tunnel> tunnels = [];
-            tunnels.AddRange(entries.Select(e => e.Tunnel));
-            return tunnels.AsReadOnly();
+            return entries.Select(e => e.Tunnel).ToList().AsReadOnly();
         }
     }
 

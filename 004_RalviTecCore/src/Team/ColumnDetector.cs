@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
 
 namespace RalviTec.Core.Team;
 
@@ -12,15 +14,15 @@ public static partial class ColumnDetector
     /// A column whose header names a credential (case-insensitive) is never assigned a role, whatever its
     /// content looks like.
     /// </summary>
-    public static bool IsSecret(string column) => System.Text.RegularExpressions.Regex.IsMatch(
+    public static bool IsSecret(string column) => Regex.IsMatch(
         column, @"pass(w|phrase|$|_)|pwd|kennwort|secret|geheim|token|private|credential|api_?key|ssh_?key",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        RegexOptions.IgnoreCase);
 
     /// <summary>
     /// "hostname" and "server" are listed under both Host and Name. Host candidates are assigned
     /// first, so such a column goes to Host when it qualifies there.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<ServerField, string[]> Names = new()
+    private static readonly Dictionary<ServerField, string[]> Names = new()
     {
         [ServerField.Host] = ["ip", "ipaddress", "ipaddr", "ipadresse", "ipv4", "host", "fqdn", "address",
             "adresse", "hostname", "dns", "dnsname", "server", "ipv6"],
@@ -51,17 +53,16 @@ public static partial class ColumnDetector
     }
 
     /// <summary>The column chosen for each field: host first, then by score; each column is used once.</summary>
-    public static System.Collections.Generic.Dictionary<ServerField, string> Detect(ServerRows data)
+    public static Dictionary<ServerField, string> Detect(ServerRows data)
     {
-        // Entries hold the total score, the field and the column index.
-        var scores = new System.Collections.Generic.List<(double, ServerField, int)>();
+        var scores = new List<(double Score, ServerField Field, int Column)>();
         for (var column = 0; column < data.Columns.Count; column++)
         {
             // The column is skipped before scoring, so no field can ever claim it.
             if (IsSecret(data.Columns[column])) continue;   // credentials stay dark whatever their content looks like
             // Blank cells are left out, so shares are taken over filled cells only.
             var values = data.Rows.Select(r => r[column].Trim()).Where(v => v.Length > 0).ToList();
-            foreach (var field in System.Enum.GetValues<ServerField>())
+            foreach (var field in Enum.GetValues<ServerField>())
             {
                 var name = NameScore(field, data.Columns[column]);
                 // A null from Fits vetoes the field. Otherwise the total must reach 20. A
@@ -71,10 +72,10 @@ public static partial class ColumnDetector
             }
         }
 
-        var result = new System.Collections.Generic.Dictionary<ServerField, string>();
-        var taken = new System.Collections.Generic.HashSet<int>();
+        var result = new Dictionary<ServerField, string>();
+        var taken = new HashSet<int>();
         // host is assigned first
-        foreach (var (_, field, column) in scores.OrderByDescending(s => s.Item2 == ServerField.Host).ThenByDescending(s => s.Item1).ThenBy(s => s.Item2).ThenBy(s => s.Item3))
+        foreach (var (_, field, column) in scores.OrderByDescending(s => s.Field == ServerField.Host).ThenByDescending(s => s.Score).ThenBy(s => s.Field).ThenBy(s => s.Column))
         {
             // The column is marked taken only when its field is still free. A candidate for an
             // already assigned field leaves its column available.
@@ -85,13 +86,13 @@ public static partial class ColumnDetector
     }
 
     /// <summary>How well a column's content fits a role: a score, or null when the values contradict it.</summary>
-    private static double? Fits(ServerField field, System.Collections.Generic.List<string> values, double name)
+    private static double? Fits(ServerField field, List<string> values, double name)
     {
         // An empty column is never vetoed, so only its header can reach the threshold.
         if (values.Count == 0) return 0;
         // Ten values with nine distinct give 0.9.
         var unique = (double)values.Distinct().Count() / values.Count;
-        double Share(System.Func<string, bool> test) => (double)values.Count(test) / values.Count;
+        double Share(Func<string, bool> test) => (double)values.Count(test) / values.Count;
         switch (field)
         {
             // At least 60% must look like hosts. The bonus then counts IPs and names ending in a
@@ -100,8 +101,8 @@ public static partial class ColumnDetector
                 return null;
             case ServerField.Host:
                 // dotted hosts and raw IPv4/IPv6s
-                return 50 * Share(v => ServerTable.ParseHost(v) is { } host &&
-                    (System.Net.IPAddress.TryParse(host.Item1, out _) || System.Text.RegularExpressions.Regex.IsMatch(host.Item1, @"\.\p{L}{2,}$")));
+                return 50 * Share(v => ServerTable.ParseHost(v) is { } parsed &&
+                    (IPAddress.TryParse(parsed.Host, out _) || Regex.IsMatch(parsed.Host, @"\.\p{L}{2,}$")));
             case ServerField.Port when Share(v => int.TryParse(v, out var p) && p is > 0 and <= 65535) < 0.8:
                 return null;
             case ServerField.Port:
@@ -117,7 +118,7 @@ public static partial class ColumnDetector
                 return Share(v => v.Contains(' ') && v.Length > 12) >= 0.5 ? 25 : 0;
             // a name is readable text, not numbers, dates or addresses
             case ServerField.Name when Share(v => v.Length <= 100) < 0.8 ||
-                Share(v => double.TryParse(v, out _) || System.DateTime.TryParse(v, out _) || System.Net.IPAddress.TryParse(v, out _)) > 0.5:
+                Share(v => double.TryParse(v, out _) || DateTime.TryParse(v, out _) || IPAddress.TryParse(v, out _)) > 0.5:
                 return null;
             case ServerField.Name:
                 // A header match adds up to 10 for distinct values. Without one, 20 requires over

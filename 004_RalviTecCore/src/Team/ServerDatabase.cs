@@ -90,25 +90,25 @@ public static class ServerDatabase
         var depth = 0;
         for (var i = 0; i < query.Length; i++)
         {
-            var quote = query[i];
+            var c = query[i];
             var next = i + 1 < query.Length ? query[i + 1] : '\0';
-            if (quote is '\'' or '"' or '`')
+            if (c is '\'' or '"' or '`')
             {
-                i = query.IndexOf(quote, i + 1);
+                i = query.IndexOf(c, i + 1);
                 if (i < 0) return false;
             }
-            else if (quote == '/' && next == '*')
+            else if (c == '/' && next == '*')
             {
                 i = query.IndexOf("*/", i + 2, StringComparison.Ordinal) + 1;
                 if (i <= 0) return false;
             }
-            else if (quote == '#' || quote == '-' && next == '-' && (i + 2 >= query.Length || query[i + 2] <= 0x20))
+            else if (c == '#' || c == '-' && next == '-' && (i + 2 >= query.Length || query[i + 2] <= 0x20))
             {
                 i = query.IndexOf('\n', i);
                 if (i < 0) break;
             }
-            else if (quote == '(') depth++;
-            else if (quote == ')' && --depth < 0) return false;
+            else if (c == '(') depth++;
+            else if (c == ')' && --depth < 0) return false;
         }
         return depth == 0;
     }
@@ -170,10 +170,9 @@ public static class ServerDatabase
 
     public static string? LikelyTable(IReadOnlyCollection<string> tables)
     {
-        var best = new[] { "^(servers?|hosts?)$", "server", "host", "system|machine|maschine|inventar|inventory|asset" }
+        return new[] { "^(servers?|hosts?)$", "server", "host", "system|machine|maschine|inventar|inventory|asset" }
             .Select(pattern => tables.FirstOrDefault(t => Regex.IsMatch(t, pattern, RegexOptions.IgnoreCase)))
             .FirstOrDefault(t => t is not null)
             ?? (tables.Count == 1 ? tables.First() : null);
-        return best;
     }
 }

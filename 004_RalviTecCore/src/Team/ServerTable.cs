@@ -60,11 +60,11 @@ public static class ServerTable
             items.Add(new()
             {
                 SourceId = source.Id,
-                Host = host!,
+                Host = host,
                 Port = port,
                 Name = Value(ServerField.Name, 100, row),
-                User = Value(ServerField.User, 100, row) is [_, ..] value2 ? value2 : user ?? "",
-                Project = Value(ServerField.Project, 100, row) is [_, ..] value3 ? value3 : null,
+                User = Value(ServerField.User, 100, row) is [_, ..] mappedUser ? mappedUser : user ?? "",
+                Project = Value(ServerField.Project, 100, row) is [_, ..] project ? project : null,
                 State = Value(ServerField.State, 30, row),
                 Note = Value(ServerField.Note, 300, row),
             });
@@ -87,17 +87,7 @@ public static class ServerTable
     {
         // Id is the first 16 bytes of SHA-256 over the source GUID bytes followed by the UTF-8
         // key. The same pair always gives the same id, and another source gives another id.
-        byte[] prefix = source.ToByteArray(), text = Encoding.UTF8.GetBytes(key);
-        int i = 0;
-        var bytes = new byte[prefix.Length + text.Length];
-
-        ReadOnlySpan<byte> first = prefix;
-        first.CopyTo(bytes.AsSpan(i, first.Length));
-        i += first.Length;
-        first = text;
-        first.CopyTo(bytes.AsSpan(i, first.Length));
-        i += first.Length;
-
+        byte[] bytes = [.. source.ToByteArray(), .. Encoding.UTF8.GetBytes(key)];
         return new(SHA256.HashData(bytes).AsSpan(0, 16));
     }
 
@@ -115,7 +105,7 @@ public static class ServerTable
         return value.Length <= length ? value : value[..length].TrimEnd() + "…";
     }
 
-    internal static (string host, string user, int? port)? ParseHost(string text)
+    internal static (string Host, string? User, int? Port)? ParseHost(string text)
     {
         var (host, user, port) = HostInput.Parse(text);
         if (uint.TryParse(host, out uint number) && number >= 1u << 24)

@@ -55,7 +55,7 @@ public static class SourceFile
     public static List<ServerSource> Decrypt(byte[] file, string password) =>
         PasswordFile.Decrypt(file, password, Magic, plain => Parse(plain));
 
-    /// <summary>Remove credentials, syncronization settings, and agent forwarding from shared sources.</summary>
+    /// <summary>Remove credentials, synchronization settings, and agent forwarding from shared sources.</summary>
     static ServerSource Shared(ServerSource source) => source with
     {
         CredentialId = null,

@@ -26,7 +26,7 @@ public sealed class UpdateChecker
 		string url,
 		string stateFile,
 		HttpMessageHandler? handler = null,
-		string publicKey = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEuVlzxy7cxOvUyivhAFu3hFGpmp6W\nNP7hagGa/jO/CoyPtMuLW3hPd1RcKaUEY1lEfPOGPZkc8EfsR055jzpMmw==\n-----END PUBLIC KEY-----")
+		string publicKey = UpdatePublicKey.Pem)
 	{
 		this.url = url;
 		this.stateFile = stateFile;
@@ -107,9 +107,9 @@ public sealed class UpdateChecker
 
 		// Parse throws on a bad answer, so only verified answers reach the state file. The raw
 		// signed text is stored, and Cached verifies it again.
-		UpdateInfo? latest = this.Parse(answer, source);
+		UpdateInfo latest = this.Parse(answer, source);
 		AppPaths.WriteAtomic(this.stateFile, JsonSerializer.Serialize(new State(today, answer)));
-		return Newer(latest!, current);
+		return Newer(latest, current);
 	}
 
 	public UpdateInfo? Cached(Version current)
@@ -122,7 +122,7 @@ public sealed class UpdateChecker
 
 		try
 		{
-			return Newer(this.Parse(answer, new(this.url))!, current);
+			return Newer(this.Parse(answer, new(this.url)), current);
 		}
 		catch (HttpRequestException)
 		{
@@ -140,7 +140,7 @@ public sealed class UpdateChecker
 	private static Version Normalize(Version v)
 		=> new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
-	private UpdateInfo? Parse(string answer, Uri source)
+	private UpdateInfo Parse(string answer, Uri source)
 	{
 		Manifest? manifest;
 		try
@@ -161,7 +161,7 @@ public sealed class UpdateChecker
 			artifact.Scheme != Uri.UriSchemeHttps ||
 			!artifact.Host.Equals(source.Host, StringComparison.OrdinalIgnoreCase) ||
 			UpdateDownloader.FileName(artifact) == null ||
-			manifest.Size is <= 0 or > 1024 * 1024 * 1024 ||
+			manifest.Size is <= 0 or > UpdateDownloader.MaxSize ||
 			manifest.Sha256 is not { Length: 64 } || !manifest.Sha256.All(Uri.IsHexDigit);
 		return invalid
 			? throw new HttpRequestException("Invalid answer")
