@@ -6,9 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using MessageBox = System.Windows.MessageBox;
-using MessageBoxButton = System.Windows.MessageBoxButton;
-using MessageBoxImage = System.Windows.MessageBoxImage;
 
 namespace RalviTec.App;
 
@@ -122,8 +119,7 @@ public partial class CredentialsDialog : Window
     /// <summary>Delete the selected credential.</summary>
     private void OnDelete(object sender, RoutedEventArgs e)
     {
-        object? selected = List.SelectedItem;
-        if (selected is not Credential doomed) return;
+        if (List.SelectedItem is not Credential doomed) return;
 
         if (!Notice.Confirm(this, T.S("delete_credential", doomed.Name), NoticeKind.Question, "RalviTec", null)) return;
 

@@ -11,7 +11,7 @@ internal sealed class Glow : FrameworkElement
     /// Drawn in order, widest and faintest first, so the narrow 255 layer lands on top as the
     /// bright edge.
     /// </summary>
-    private static readonly (double Size, byte Impact)[] Layers = [(9, 16), (6, 28), (3.5, 56), (1.4, 255)];
+    private static readonly (double Size, byte Alpha)[] Layers = [(9, 16), (6, 28), (3.5, 56), (1.4, 255)];
 
     // A line along the bottom edge that steps up to the top edge near its end,
     // instead of a rounded frame.
@@ -45,10 +45,10 @@ internal sealed class Glow : FrameworkElement
         var colors = Theme.Colors;
         if (colors is not { Glow: true } || ActualWidth < 40 || ActualHeight < 4) return;
 
-        foreach (var (size, impact) in Layers)
+        foreach (var (size, alpha) in Layers)
         {
             if (!_active) return;
-            var pen = new Pen(new SolidColorBrush(Theme.ToColor(colors.AccentColor, impact)), size)
+            var pen = new Pen(new SolidColorBrush(Theme.ToColor(colors.AccentColor, alpha)), size)
             {
                 LineJoin = PenLineJoin.Round,
             };

@@ -313,9 +313,9 @@ internal partial class InfoWindow : Window
             }
         };
         search.TextChanged += (_, _) => Refresh();
-        var intro_ = new TextBlock { Text = intro, TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 0, 0, 12) };
-        intro_.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
-        DockPanel.SetDock(intro_, Dock.Top);
+        var introText = new TextBlock { Text = intro, TextWrapping = TextWrapping.Wrap, FontSize = 12, Margin = new Thickness(0, 0, 0, 12) };
+        introText.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
+        DockPanel.SetDock(introText, Dock.Top);
         // DockPanel fills its last child with the leftover space, so the docked bar and count must
         // come before the list.
         var left = new DockPanel { Children = { bar, count, list } };
@@ -332,8 +332,7 @@ internal partial class InfoWindow : Window
         // This runs after SelectionChanged is subscribed, so the first match selected here also
         // fills the reading pane.
         Refresh();
-        var all = new DockPanel { Children = { intro_, grid } };
-        return all;
+        return new DockPanel { Children = { introText, grid } };
     }
 
     private static DataTemplate ComponentTemplate()

@@ -18,7 +18,7 @@ internal static class LocalShells
 
     // Every key a visibility rule may name today, for the settings board.
     public static IReadOnlyList<string> VisibilityKeys =>
-        ["WSL", .. FindWindows().Select(static s => s.VisibilityKey)];
+        [Wsl, .. FindWindows().Select(static s => s.VisibilityKey)];
 
     static string Home =>
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using RalviTec.Core.Keys;
+using RalviTec.Core.Licensing;
 using RalviTec.Core.Serial;
 using RalviTec.Core.Sessions;
 using RalviTec.Core.Ssh;
@@ -59,14 +60,14 @@ public sealed class SessionView : Grid, IDisposable
 
     public string Status { get; private set; } = "";
 
-    /// <summary>Lokale Shell (ConPTY) im Reiter.</summary>
+    /// <summary>A local shell (ConPTY) in the tab.</summary>
     public SessionView(LocalShell shell) : this(new SessionProfile { Name = shell.Name }, new SshSecrets())
     {
         _shell = shell;
         _terminal.Terminal.KeepTopOnResize = true;
     }
 
-    /// <summary>Serielle Konsole am gegebenen Anschluss, Einstellungen nachher wechselbar.</summary>
+    /// <summary>A serial console on the given port; its settings can be changed later.</summary>
     public SessionView(SerialTarget target) : this(new SessionProfile { Name = target.Port }, new SshSecrets())
     {
         Serial = target;
@@ -76,8 +77,8 @@ public sealed class SessionView : Grid, IDisposable
     {
         Profile = profile;
         Tunnels = new TunnelSet(profile.Tunnels, tunnels);
-        // Jeder Tunnel kann seinen Zustand ändern, ohne dass die Session etwas tut – im Hintergrund von
-        // einem Tunnel-Thread aus. Gezeigt wird immer im UI-Thread.
+        // Any tunnel can change its state without the session doing anything, from a tunnel thread
+        // in the background. It is always shown on the UI thread.
         Tunnels.Changed += () => Dispatcher.BeginInvoke(() =>
         {
             // The dispatched callback can run after Dispose.
@@ -88,12 +89,12 @@ public sealed class SessionView : Grid, IDisposable
         });
         _secrets = secrets;
 
-        // Terminal links mit Mindestbreite; Splitter und Dateileiste rechts, erst beim Einblenden belegt.
+        // The terminal on the left with a minimum width; the splitter and the file panel on the right, filled only when shown.
         ColumnDefinitions.Add(new ColumnDefinition { MinWidth = 200 });
         ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0) });
 
-        // Hintergrund folgt dem Farbschema; Anordnung immer von links nach rechts.
+        // The background follows the colour theme; the layout is always left to right.
         Loaded += (_, _) => { ApplyTheme(); Theme.Changed += ApplyTheme; };
         // Theme.Changed is a static event. Unsubscribing lets an unloaded tab stop reacting and be
         // collected. Loaded subscribes again.
@@ -106,8 +107,8 @@ public sealed class SessionView : Grid, IDisposable
         _terminal.GridResized += (cols, rows) => _connection?.Resize(cols, rows);
         _terminal.Terminal.Reply += data => _connection?.Reply(data);
 
-        // Verbinden erst, wenn der Reiter tatsächlich sichtbar wird – ConPTY startet dabei mit der
-        // bekannten Größe; Sessions im Hintergrund bleiben so am Start folgenlos.
+        // Connects only once the tab is actually shown, so ConPTY starts at the known size and
+        // sessions in the background cost nothing at startup.
         var started = false;
         Loaded += (_, _) =>
         {
@@ -121,8 +122,8 @@ public sealed class SessionView : Grid, IDisposable
         };
     }
 
-    /// <summary>Verwirft die laufende Verbindung und baut eine neue auf – im selben Reiter.
-    /// Das Terminalbild wird zurückgesetzt, der Scrollpuffer bleibt.</summary>
+    /// <summary>Drops the running connection and opens a new one in the same tab.
+    /// The terminal screen is reset; the scrollback stays.</summary>
     public void Restart()
     {
         // Ignored while a connect is in flight. CanRestart reports the same condition.
@@ -142,24 +143,24 @@ public sealed class SessionView : Grid, IDisposable
         Connect();
     }
 
-    /// <summary>Cleanup könnte länger dauern – nie im UI-Thread.</summary>
+    /// <summary>Cleanup may take a while, so it never runs on the UI thread.</summary>
     private Task Close(ITerminalConnection connection) => Task.Run(() =>
     {
         connection.Dispose();
         if (connection is ITunnelHost host) Tunnels.Detach(host);
     });
 
-    /// <summary>Öffnet den Anschluss mit neuen Einstellungen im selben Reiter.</summary>
+    /// <summary>Opens the port again with new settings in the same tab.</summary>
     public void Restart(SerialTarget target)
     {
         Serial = target;
         Restart();
     }
 
-    /// <summary>Sendet ein serielles Break – für Geräte, die es als Kommando nutzen.</summary>
+    /// <summary>Sends a serial break, for devices that use it as a command.</summary>
     public void SendBreak() => (_connection as SerialConnection)?.SendBreak();
 
-    /// <summary>Meldet der offenen seriellen Verbindung, wenn ihr Anschluss aus der Liste verschwunden ist.</summary>
+    /// <summary>Tells the open serial connection when its port has disappeared from the list.</summary>
     public void CheckSerial(List<SerialTarget> ports)
     {
         // Serial is set whenever a SerialConnection exists, because StartSerial creates it from
@@ -169,8 +170,8 @@ public sealed class SessionView : Grid, IDisposable
             serial.ReportLost();
     }
 
-    /// <summary>Zweite Sitzung mit gleichen Einstellungen – lokale Shell ist keine Verdopplung,
-    /// sondern eine weitere. Die Jump-Host-Angaben werden übernommen, Tunnel nicht gestartet.</summary>
+    /// <summary>A second session with the same settings; for a local shell, simply another one.
+    /// The jump-host answers are carried over; tunnels are not started.</summary>
     public SessionView Duplicate()
     {
         if (_shell is not null) return new SessionView(_shell);
@@ -182,7 +183,7 @@ public sealed class SessionView : Grid, IDisposable
         return copy;
     }
 
-    /// <summary>Fragt das aktuelle Arbeitsverzeichnis der SSH-Sitzung ab.</summary>
+    /// <summary>Asks for the current working directory of the SSH session.</summary>
     public Task<string?> FindWorkingDirectory()
     {
         if (!_connected || _connection is not SshNetConnection ssh) return Task.FromResult<string?>(null);
@@ -190,11 +191,11 @@ public sealed class SessionView : Grid, IDisposable
         return Task.Run(() => ssh.FindWorkingDirectoryAsync(_cts.Token));
     }
 
-    /// <summary>Die per Agent-Forwarding angebotenen Schlüssel der laufenden Verbindung.</summary>
+    /// <summary>The keys the running connection offers through agent forwarding.</summary>
     public Task<IReadOnlyList<string>?> FindForwardedKeys() =>
         _connected && _connection is SshNetConnection ssh ? ssh.FindForwardedKeysAsync() : Task.FromResult<IReadOnlyList<string>?>(null);
 
-    /// <summary>Agent-Forwarding an- oder abschalten – das Abschalten wirkt sofort auch für die laufende Verbindung.</summary>
+    /// <summary>Turns agent forwarding on or off; turning it off also takes effect at once for the running connection.</summary>
     public void SetForwarding(bool on)
     {
         Profile = Profile with { ForwardAgent = on };
@@ -202,7 +203,7 @@ public sealed class SessionView : Grid, IDisposable
         if (!on) (_connection as SshNetConnection)?.StopForwarding();
     }
 
-    /// <summary>Beim Speichern eines benannten Eintrags werden die aktuellen Werte wirksam.</summary>
+    /// <summary>When a named entry is saved, its current values take effect.</summary>
     public void Update(SessionProfile profile, SshSecrets secrets)
     {
         Profile = profile;
@@ -213,10 +214,10 @@ public sealed class SessionView : Grid, IDisposable
 
     public void ToggleFiles()
     {
-        if (Serial is not null) return; // seriell gibt es keine Dateien
+        if (Serial is not null) return; // a serial line has no files
         if (_shell is not null)
         {
-            // Lokal gibt es nichts zu übertragen – denselben Ordner im Explorer zeigen.
+            // Locally there is nothing to transfer, so the same folder is shown in Explorer.
             System.Diagnostics.Process.Start(
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"),
                 [_shell.Folder])?.Dispose();
@@ -246,10 +247,10 @@ public sealed class SessionView : Grid, IDisposable
         if (!show) FocusTerminal();
     }
 
-    /// <summary>Ob die Dateileiste eingeblendet ist.</summary>
+    /// <summary>Whether the file panel is shown.</summary>
     public bool FilesVisible => _files?.Visibility == Visibility.Visible;
 
-    /// <summary>Das Verzeichnis der eingeblendeten Dateileiste – sonst null.</summary>
+    /// <summary>The folder of the shown file panel, otherwise null.</summary>
     public string? FilesPath => FilesVisible && _files!.CurrentPath.Length > 0 ? _files.CurrentPath : null;
 
     public void HideFiles()
@@ -257,7 +258,7 @@ public sealed class SessionView : Grid, IDisposable
         if (FilesVisible) ToggleFiles();
     }
 
-    /// <summary>Baut die Kette der Hops aus dem Profil auf – null, wenn der Nutzer eine Abfrage abbricht.</summary>
+    /// <summary>Builds the chain of hops from the profile; null when the user cancels a prompt.</summary>
     private List<SshHop>? ResolveRoute()
     {
         var route = new List<SshHop>();
@@ -275,8 +276,8 @@ public sealed class SessionView : Grid, IDisposable
             }
             if (own) { route.Add(new SshHop(profile, _secrets)); continue; }
 
-            // Jump-Host ohne gespeichertes Konto: fehlenden Benutzernamen und Kennwort bzw.
-            // Schlüssel-Passphrase erfragen und für diese Sitzung merken.
+            // A jump host without a stored account: a missing user name and the password or key
+            // passphrase are asked for and kept for this session.
             var hop = profile;
             if (hop.User.Length == 0)
             {
@@ -312,20 +313,18 @@ public sealed class SessionView : Grid, IDisposable
 
     public void FocusTerminal() => _terminal.Focus();
 
-    /// <summary>Terminals, an die Tastatureingaben dieser Sitzung gespiegelt werden –
-    /// setzt <see cref="TerminalControl.Targets"/>.</summary>
+    /// <summary>The sessions whose terminals this session's typing is mirrored to; sets
+    /// <see cref="TerminalControl.Targets"/>.</summary>
     public Func<IReadOnlyList<SessionView>> SyncTargets
     {
         set => _terminal.Targets = () =>
         {
-            // Die Geschwister dürfen sich danach ändern – die Liste wird sofort gebildet.
-            var list = new List<TerminalControl>();
-            list.AddRange(value().Select(v => v._terminal));
-            return list;
+            // The siblings may change afterwards, so the list is built at once.
+            return value().Select(v => v._terminal).ToList();
         };
     }
 
-    /// <summary>Direkter Zugriff auf das Terminal – nur für Tests.</summary>
+    /// <summary>Direct access to the terminal, for tests only.</summary>
     internal TerminalControl TerminalForTests => _terminal;
 
     /// <summary>The emulator, whose title and bell the tab shows.</summary>
@@ -333,7 +332,7 @@ public sealed class SessionView : Grid, IDisposable
 
     public string GetAllText() => _terminal.GetAllText();
 
-    /// <summary>Zwischenablage in die Sitzung einfügen – wie Rechtsklick im Terminal.</summary>
+    /// <summary>Pastes clipboard text into the session, as a right click in the terminal does.</summary>
     public void Paste(string text)
     {
         // Focus returns to the terminal even when nothing is pasted.
@@ -341,11 +340,11 @@ public sealed class SessionView : Grid, IDisposable
         FocusTerminal();
     }
 
-    /// <summary>Text ohne Umbruch am Ende an die Sitzung senden.</summary>
+    /// <summary>Sends text to the session without a line break at the end.</summary>
     public void SendText(string text) => _connection?.Send(Encoding.UTF8.GetBytes(text));
 
-    // Tastatureingabe nur an die verbundene Sitzung senden. Ist die Sitzung beendet, baut ein
-    // Zeilenumbruch sie neu auf – so muss der Nutzer seine Tastatur nicht verlassen.
+    // Typing goes only to a connected session. Once the session has ended, Enter connects it
+    // again, so the user need not leave the keyboard.
     private void OnInput(string text)
     {
         // While disconnected, only Enter does anything. Other keys are dropped.
@@ -355,14 +354,14 @@ public sealed class SessionView : Grid, IDisposable
 
     private void Connect()
     {
-        // Serielle Konsole, lokale Shell oder SSH.
+        // A serial console, a local shell or SSH.
         if (Serial is not null) { _ = StartSerial(Serial); return; }
         if (_shell is not null) { StartShell(_shell); return; }
         _ = ConnectAsync();
     }
 
-    /// <summary>Startet die lokale Shell über ConPTY in der aktuellen Terminalgröße, so wie
-    /// StartSerial den seriellen Anschluss verbindet.</summary>
+    /// <summary>Starts the local shell over ConPTY at the current terminal size, as StartSerial
+    /// connects the serial port.</summary>
     private void StartShell(LocalShell shell)
     {
         var connection = new ConPtyConnection();
@@ -391,13 +390,13 @@ public sealed class SessionView : Grid, IDisposable
         var connection = new SerialConnection();
         connection.DataReceived += data => OnData(connection, data);
         connection.Closed += error => Dispatcher.BeginInvoke(() => OnClosed(connection, error));
-        _connection = connection; // OnData/OnClosed nehmen nur die aktuelle Verbindung an
+        _connection = connection; // OnData and OnClosed accept only the current connection
         SetStatus(T.S("connecting", target.Port));
 
         try
         {
-            // Ein Neustart öffnet denselben Anschluss erneut – erst wenn das Vorgängerobjekt
-            // aufgeräumt hat, ist der Port wirklich frei.
+            // A restart opens the same port again, and the port is only really free once the
+            // previous connection has been cleaned up.
             await _closing;
             await Task.Run(() => connection.Open(target.Port, settings));
             // The tab was closed while the port was opening. The port is released again and
@@ -415,7 +414,7 @@ public sealed class SessionView : Grid, IDisposable
         }
         catch (Exception ex)
         {
-            // Ein Scheitern gibt den Anschluss sofort wieder frei.
+            // A failure releases the port at once.
             connection.Dispose();
             // A closed tab gets no error output. Access denied and file-not-found get
             // port-specific messages.
@@ -435,12 +434,12 @@ public sealed class SessionView : Grid, IDisposable
         _connecting = true;
         try
         {
-            // Gleichzeitige Verbindungen sind begrenzt. Die Prüfung steht vor den Jump-Host-Abfragen,
-            // deren Antwort man sonst nur eingeben müsste, um an derselben Sperre zu landen.
+            // Concurrent connections are limited. The check comes before the jump-host prompts,
+            // which would otherwise be answered only to run into the same limit.
             _slot = App.Slots.TryAcquire();
             if (_slot is null)
             {
-                Fail(T.S("free_limit", 5));
+                Fail(T.S("free_limit", ConnectionSlots.FreeLimit));
                 return;
             }
             try
@@ -450,12 +449,12 @@ public sealed class SessionView : Grid, IDisposable
             }
             catch (InvalidRouteException)
             {
-                Fail(T.S("jump_invalid")); // ungültige Jump-Host-Kette – kein Absturz
+                Fail(T.S("jump_invalid")); // an invalid jump-host chain fails the session, not the program
                 return;
             }
             catch (System.Security.Cryptography.CryptographicException)
             {
-                Fail(T.S("credentials_unreadable")); // von fremdem Konto verschlüsselt
+                Fail(T.S("credentials_unreadable")); // encrypted by another Windows account
                 return;
             }
             // Cleared after the route is resolved, so a prompt cancelled in an earlier attempt
@@ -469,13 +468,13 @@ public sealed class SessionView : Grid, IDisposable
                 SetStatus(T.S("connecting", Profile.Address));
                 // The last hop is the target, so the forwarding question names the final server
                 // rather than a jump host.
-                var server = _route[^1].Profile.Address; // das Ziel nennt die Forwarding-Rückfrage
+                var server = _route[^1].Profile.Address;
                 var connection = new SshNetConnection(App.KnownHosts, AskUser,
                     (question, ct) => ConfirmForward(server, question, ct));
                 try
                 {
                     connection.DataReceived += data => OnData(connection, data);
-                    // Das Schließen kommt aus dem Hintergrund – behandelt wird es im UI-Thread.
+                    // Closing is reported from the background and handled on the UI thread.
                     connection.Closed += error => Dispatcher.BeginInvoke(() => OnClosed(connection, error));
                     _connection = connection;
 
@@ -490,7 +489,7 @@ public sealed class SessionView : Grid, IDisposable
                     // not reach this connection, because it may have seen an older one.
                     if (_disposed) { connection.Dispose(); return; }
 
-                    // Die aktuelle Größe kann sich während des Verbindungsaufbaus geändert haben
+                    // The size may have changed while the connection was being made.
                     lock (_terminal.Terminal.Sync) { cols = _terminal.Terminal.Columns; rows = _terminal.Terminal.Rows; }
                     connection.Resize(cols, rows);
                     _connected = true;
@@ -506,12 +505,12 @@ public sealed class SessionView : Grid, IDisposable
                     if (_disposed) return;
                     if (!ConfirmHostKey(ex)) { Fail(T.S("hostkey_rejected")); return; }
                     App.KnownHosts.Trust(ex.Host, ex.Port, ex.Key);
-                    // Route unverändert weiter – der gemerkte Schlüssel lässt den erneuten Versuch durch.
+                    // The route stays as it is; the key now trusted lets the next attempt through.
                 }
                 catch (SshAuthenticationException ex) when (!_disposed && MayAskPassword)
                 {
                     connection.Dispose();
-                    // Kennwort abgelehnt – ohne Vorgabe neu erfragen.
+                    // The password was refused, so it is asked for again without a default.
                     if (PromptDialog.Ask(Window.GetWindow(this), Profile.Address, T.S("password"), echo: false) is not { Length: > 0 } answer)
                     {
                         if (!_disposed) Fail(ex.Message);
@@ -540,10 +539,10 @@ public sealed class SessionView : Grid, IDisposable
         }
     }
 
-    /// <summary>Empfangene Daten in Häppchen zu 8 KiB ins Terminal schreiben.</summary>
+    /// <summary>Writes received data into the terminal in pieces of 8 KiB.</summary>
     private void OnData(ITerminalConnection connection, ReadOnlyMemory<byte> data)
     {
-        // Daten einer abgelösten Verbindung verwerfen.
+        // Data of a superseded connection is dropped.
         if (connection != _connection) return;
 
         var terminal = _terminal.Terminal;
@@ -552,8 +551,8 @@ public sealed class SessionView : Grid, IDisposable
             // 8 << 10 is 8192 bytes. A 20000-byte block goes in as 8192, 8192 and 3616 bytes, each
             // under its own lock.
             var part = data.Span[..Math.Min(8 << 10, data.Length)];
-            // Die Sperre wechselt alle 8 KiB, damit das Eintippen während des Backlogs nicht wartet
-            // und der UI-Thread nie lange blockiert.
+            // The lock is released every 8 KiB, so typing need not wait for a backlog and the UI
+            // thread is never blocked for long.
             lock (terminal.Sync) terminal.Feed(part);
             data = data[part.Length..];
         }
@@ -563,7 +562,7 @@ public sealed class SessionView : Grid, IDisposable
     private void OnClosed(ITerminalConnection connection, Exception? error)
     {
         var closing = Close(connection);
-        // Eine abgelöste Verbindung ändert den Zustand nicht mehr.
+        // A superseded connection no longer changes the state.
         if (_disposed || connection != _connection) return;
         // Only the current connection's cleanup becomes _closing. A superseded connection must not
         // replace the cleanup that a pending reopen waits for.
@@ -576,7 +575,7 @@ public sealed class SessionView : Grid, IDisposable
     {
         // A failed session never keeps a slot that other sessions could use.
         ReleaseSlot();
-        // Steuerzeichen aus der Meldung entfernen – sie landet im Terminal und in der Statuszeile.
+        // Control characters are removed from the message, which goes into the terminal and the status line.
         message = new string([.. message.Select(c => char.IsControl(c) ? ' ' : c)]);
         lock (_terminal.Terminal.Sync)
             _terminal.Terminal.Feed($"\x1b[!p\x1b[?1049l\r\n\x1b[93m{message}\x1b[0m\r\n{T.S("press_enter")}\r\n");
@@ -596,7 +595,7 @@ public sealed class SessionView : Grid, IDisposable
         StatusChanged?.Invoke();
     }
 
-    // Unbekannten oder geänderten Host-Key vom Nutzer bestätigen lassen.
+    // An unknown or changed host key is confirmed by the user.
     private bool ConfirmHostKey(HostKeyException ex)
     {
         var changed = ex.Status == HostKeyStatus.Changed;
@@ -605,11 +604,11 @@ public sealed class SessionView : Grid, IDisposable
             $"{text}\n\n{T.S("hostkey_trust")}",
             changed ? NoticeKind.Warning : NoticeKind.Question,
             "RalviTec – Host-Key",
-            $"{ex.Host}:{ex.Port}\n{ex.Key!.Algorithm}\n{ex.Key.Fingerprint}");
+            $"{ex.Host}:{ex.Port}\n{ex.Key.Algorithm}\n{ex.Key.Fingerprint}");
     }
 
-    /// <summary>Agent-Forwarding-Anfrage im UI-Thread bestätigen lassen – einmal, für die Verbindung
-    /// oder gar nicht.</summary>
+    /// <summary>An agent forwarding request is confirmed on the UI thread: once, for the
+    /// connection, or not at all.</summary>
     private Task<ForwardAnswer> ConfirmForward(string server, ForwardQuestion question, CancellationToken ct) =>
         Dispatcher.InvokeAsync(async () =>
         {
@@ -632,14 +631,14 @@ public sealed class SessionView : Grid, IDisposable
             };
         }).Task.Unwrap();
 
-    // Kennwort nur nachfragen, wenn der Nutzer keine Abfrage abgebrochen hat, kein gespeichertes Konto
-    // gilt und die Route direkt zum Ziel führt.
+    // The password is asked for again only when the user cancelled no prompt, no stored account
+    // applies and the route leads straight to the target.
     private bool MayAskPassword => !_promptCancelled
                                    && Profile.CredentialId is null
                                    && _route is { Count: 1 };
 
-    /// <summary>Abfrage aus dem Hintergrund im UI-Thread – null, wenn der Nutzer abbricht oder die
-    /// Sitzung schon geschlossen ist.</summary>
+    /// <summary>A prompt from the background, shown on the UI thread; null when the user cancels or
+    /// the session is already closed.</summary>
     private string? AskUser(string address, string prompt, bool echo) =>
         Dispatcher.Invoke(() =>
         {

@@ -86,11 +86,11 @@ public partial class SettingsDialog : Window
             (AppSettings.Load() with { Updates = (UpdateInterval)UpdateBox.SelectedValue }).Save();
         // In right-to-left layouts the labels swap so each one names the side the list actually
         // appears on.
-        var lrtl = T.Direction == FlowDirection.RightToLeft;
+        var rightToLeft = T.Direction == FlowDirection.RightToLeft;
         SidebarBox.ItemsSource = new Dictionary<bool, string>
         {
-            [false] = T.S(lrtl ? "list_right" : "list_left"),
-            [true] = T.S(lrtl ? "list_left" : "list_right"),
+            [false] = T.S(rightToLeft ? "list_right" : "list_left"),
+            [true] = T.S(rightToLeft ? "list_left" : "list_right"),
         };
         SidebarBox.SelectedValue = s.SidebarRight;
         SidebarBox.SelectionChanged += (_, _) =>
@@ -100,7 +100,7 @@ public partial class SettingsDialog : Window
             if (Owner is MainWindow mw) mw.SetSidebarSide((bool)SidebarBox.SelectedValue);
             else (AppSettings.Load() with { SidebarRight = (bool)SidebarBox.SelectedValue }).Save();
         };
-        foreach (var key in LocalShells.VisibilityKeys.Append("COM"))
+        foreach (var key in LocalShells.VisibilityKeys.Append(SerialPorts.VisibilityKey))
         {
             // A null hidden list means every shell is shown.
             var box = new CheckBox { Content = key, IsChecked = s.HiddenShells is null || !s.HiddenShells.Contains(key), Margin = new Thickness(0, 0, 18, 4) };

@@ -95,13 +95,13 @@ public partial class TeamDialog : Window
             return;
         }
 
-        // The password needs at least 10 characters and must match its repeat. This is checked
-        // before the save dialog appears.
-        ErrorText.Text = Password1.Password.Length < 10 ? T.S("team_password_short", 10)
+        // The password needs at least TeamFile.MinPasswordLength characters and must match its
+        // repeat. This is checked before the save dialog appears.
+        ErrorText.Text = Password1.Password.Length < TeamFile.MinPasswordLength ? T.S("team_password_short", TeamFile.MinPasswordLength)
             : Password1.Password != Password2.Password ? T.S("team_password_mismatch") : "";
         if (ErrorText.Text.Length > 0) return;
 
-        var dialog = new SaveFileDialog { Filter = Filter, DefaultExt = ".gshteam",
+        var dialog = new SaveFileDialog { Filter = Filter, DefaultExt = TeamFile.Extension,
             FileName = "Team.gshteam", DefaultDirectory = SaveFolder.Default, CreateTestFile = false };
         if (dialog.ShowDialog(this) != true) return;
 

@@ -493,7 +493,7 @@ protected override void OnKeyDown(KeyEventArgs e)
 		return;
 	}
 
-	var key2 = key switch
+	var termKey = key switch
 	{
 		Key.Up => TermKey.Up,
 		Key.Down => TermKey.Down,
@@ -514,15 +514,15 @@ protected override void OnKeyDown(KeyEventArgs e)
 	};
 	// Ctrl+Tab and Alt+Tab are not encoded. They fall through unhandled so the window can use
 	// them.
-	if (key2 is { } code && !(key == Key.Tab && (ctrl || alt)))
+	if (termKey is { } code && !(key == Key.Tab && (ctrl || alt)))
 	{
-		var modsInt = (alt ? TermModifiers.Alt : 0) | (shift ? TermModifiers.Shift : 0) | (ctrl ? TermModifiers.Ctrl : 0);
+		var termModifiers = (alt ? TermModifiers.Alt : 0) | (shift ? TermModifiers.Shift : 0) | (ctrl ? TermModifiers.Ctrl : 0);
 		Type(target =>
 		{
 			bool application;
 			lock (target._terminal.Sync)
 				application = target._terminal.ApplicationCursorKeys;
-			return KeyEncoder.Encode(code, modsInt, application, target.TerminalType);
+			return KeyEncoder.Encode(code, termModifiers, application, target.TerminalType);
 		});
 		return;
 	}

@@ -36,14 +36,10 @@ internal sealed class TerminalColors
         // the base.
         var isDark = design.TerminalColor.TextOn == Rgb.White;
         var fallback = isDark ? Dark : Light;
-        var foreground = Theme.ToColor(design.TextColor);
-        var background = Theme.ToColor(design.TerminalColor);
-        var selection = Theme.ToColor(design.SelectionColor);
-        var cursor = Theme.ToColor(design.CursorColor);
-        Foreground = foreground;
-        Background = background;
-        Selection = selection;
-        Cursor = cursor;
+        Foreground = Theme.ToColor(design.TextColor);
+        Background = Theme.ToColor(design.TerminalColor);
+        Selection = Theme.ToColor(design.SelectionColor);
+        Cursor = Theme.ToColor(design.CursorColor);
 
         // All 256 entries come from the base palette. Only entries 1 to 15 are then adjusted, so
         // entry 0 stays unchanged.

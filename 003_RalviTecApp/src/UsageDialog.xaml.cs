@@ -12,8 +12,8 @@ public partial class UsageDialog : Window
     {
         InitializeComponent();
         ((FrameworkElement)Content).FlowDirection = T.Direction;
-        PrivateInfo.Text = T.S("usage_private_info", 5);
-        BusinessInfo.Text = T.S("usage_business_info", 30);
+        PrivateInfo.Text = T.S("usage_private_info", ConnectionSlots.FreeLimit);
+        BusinessInfo.Text = T.S("usage_business_info", Trial.Days);
     }
 
     private void OnPrivate(object sender, RoutedEventArgs e) => Choose(UsageKind.Private);
