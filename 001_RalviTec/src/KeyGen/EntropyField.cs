@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Windows;
+using System.Windows.Input;
 using System.Windows.Media;
 using RalviTec.App;
 using RalviTec.Core.Keys;
@@ -22,14 +23,14 @@ internal sealed class EntropyField : FrameworkElement
         ClipToBounds = true;
         // Subscribed only while in the visual tree, so the theme event does not keep an unloaded
         // field alive. A theme change redraws with the new brushes.
-        Loaded += (_, _) => App.Theme.Changed += InvalidateVisual;
-        Unloaded += (_, _) => App.Theme.Changed -= InvalidateVisual;
+        Loaded += (_, _) => Theme.Changed += InvalidateVisual;
+        Unloaded += (_, _) => Theme.Changed -= InvalidateVisual;
     }
 
     public void Start()
     {
         IsCollecting = true;
-        Cursor = System.Windows.Input.Cursors.Cross;
+        Cursor = Cursors.Cross;
         InvalidateVisual();
     }
 
@@ -57,14 +58,14 @@ internal sealed class EntropyField : FrameworkElement
         if (_entropy.Progress >= 1) Completed?.Invoke();
     }
 
-    protected override void OnMouseMove(System.Windows.Input.MouseEventArgs e) => Add(e.GetPosition(this));
+    protected override void OnMouseMove(MouseEventArgs e) => Add(e.GetPosition(this));
 
     protected override void OnRender(DrawingContext dc)
     {
-        var accent = (TryFindResource("BrandTextBrush") as System.Windows.Media.SolidColorBrush)?.Color
-                     ?? System.Windows.Media.Colors.DodgerBlue;
+        var accent = (TryFindResource("BrandTextBrush") as SolidColorBrush)?.Color
+                     ?? Colors.DodgerBlue;
         Brush Resource(string key) => TryFindResource(key) as Brush ?? Brushes.Gray;
-        Brush Tint(byte alpha) => new System.Windows.Media.SolidColorBrush(Color.FromArgb(alpha, accent.R, accent.G, accent.B));
+        Brush Tint(byte alpha) => new SolidColorBrush(Color.FromArgb(alpha, accent.R, accent.G, accent.B));
 
         // The half-pixel offset puts the 1px border on whole pixels. Max(0) covers the zero size
         // before layout.
@@ -93,20 +94,20 @@ internal sealed class EntropyField : FrameworkElement
         double progress = _entropy.Progress;
         // Push and Pop use the same condition, so the flip applies to the hint text only and not
         // to the progress bar.
-        if (FlowDirection == System.Windows.FlowDirection.RightToLeft)
+        if (FlowDirection == FlowDirection.RightToLeft)
             dc.PushTransform(new ScaleTransform(-1, 1, ActualWidth / 2, 0));
         // MaxTextWidth is clamped to 1 so a field narrower than 40 never gives a zero or negative
         // width.
         var hint = new FormattedText(T.S(IsCollecting ? "entropy_move" : "entropy_hint"), System.Globalization.CultureInfo.CurrentUICulture,
                                      FlowDirection, new Typeface(SystemFonts.MessageFontFamily,
-                                     System.Windows.FontStyles.Normal, IsCollecting ? FontWeights.SemiBold : FontWeights.Normal,
-                                     System.Windows.FontStretches.Normal), IsCollecting ? 15 : 13,
+                                     FontStyles.Normal, IsCollecting ? FontWeights.SemiBold : FontWeights.Normal,
+                                     FontStretches.Normal), IsCollecting ? 15 : 13,
                                      Resource(IsCollecting ? "TextFillColorPrimaryBrush" : "TextFillColorSecondaryBrush"),
                                      VisualTreeHelper.GetDpi(this).PixelsPerDip)
-        { MaxTextWidth = Math.Max(1, ActualWidth - 40), TextAlignment = System.Windows.TextAlignment.Center };
-        dc.DrawText(hint, new Point(FlowDirection == System.Windows.FlowDirection.RightToLeft ? ActualWidth - 20 : 20,
+        { MaxTextWidth = Math.Max(1, ActualWidth - 40), TextAlignment = TextAlignment.Center };
+        dc.DrawText(hint, new Point(FlowDirection == FlowDirection.RightToLeft ? ActualWidth - 20 : 20,
                                     (ActualHeight - hint.Height) / 2 - 4));
-        if (FlowDirection == System.Windows.FlowDirection.RightToLeft) dc.Pop();
+        if (FlowDirection == FlowDirection.RightToLeft) dc.Pop();
 
         // The track is inset 14 on each side. At a width of 300 and progress 0.5, the fill is 272
         // * 0.5 = 136 wide.

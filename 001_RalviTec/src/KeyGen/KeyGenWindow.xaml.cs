@@ -21,9 +21,9 @@ public partial class KeyGenWindow : Window
     public KeyGenWindow()
     {
         InitializeComponent();
-        ((FrameworkElement)Content).FlowDirection = App.T.Direction;
-        Title = "GrabKEYgen v" + App.Product.Version.ToString(3);
-        VersionButton.Content = "v" + App.Product.Build;
+        ((FrameworkElement)Content).FlowDirection = T.Direction;
+        Title = "GrabKEYgen v" + Product.Version.ToString(3);
+        VersionButton.Content = "v" + Product.Build;
 
         var frames = BitmapDecoder.Create(new Uri("pack://application:,,,/Assets/keygen.ico"),
                                           BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames;
@@ -103,14 +103,14 @@ public partial class KeyGenWindow : Window
 
     private async void OnOpen(object sender, RoutedEventArgs e)
     {
-        string? path = App.KeyFileDialog.Ask(this);
+        string? path = KeyFileDialog.Ask(this);
         if (path is null) return;
         string passphrase = PassphraseBox.Password;
         await Work(() => KeyTool.Open(path, passphrase));
     }
 
     internal void OnAbout(object sender, RoutedEventArgs e) =>
-        App.InfoWindow.OpenFree(this, "GrabKEYgen", "Assets/keygen.ico", T.S("keygen_about"),
+        InfoWindow.OpenFree(this, "GrabKEYgen", "Assets/keygen.ico", T.S("keygen_about"),
             afterInstall: () => Application.Current.Shutdown());
 
     private void OnCopy(object sender, RoutedEventArgs e) => WindowsClipboard.Set(PublicBox.Text);
@@ -138,10 +138,10 @@ public partial class KeyGenWindow : Window
         if (passphrase != RepeatBox.Password)
         { MessageText.Text = T.S("passphrase_mismatch"); return; }
         // An empty passphrase needs explicit confirmation before the dialog opens.
-        if (passphrase.Length == 0 && !App.Notice.Confirm(this, T.S("passphrase_empty"), App.NoticeKind.Warning, "GrabKEYgen"))
+        if (passphrase.Length == 0 && !Notice.Confirm(this, T.S("passphrase_empty"), NoticeKind.Warning, "GrabKEYgen"))
             return;
 
-        var dialog = new SaveFileDialog { Filter = filter, FileName = name, DefaultDirectory = App.SaveFolder.Default, CreateTestFile = false };
+        var dialog = new SaveFileDialog { Filter = filter, FileName = name, DefaultDirectory = SaveFolder.Default, CreateTestFile = false };
 
         // Keys go into ~/.ssh when that folder exists.
         string ssh = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh");
@@ -157,7 +157,7 @@ public partial class KeyGenWindow : Window
             MessageText.Text = T.S("key_saved", dialog.FileName);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        { MessageText.Text = App.SaveFolder.Explain(ex, dialog.FileName); }
+        { MessageText.Text = SaveFolder.Explain(ex, dialog.FileName); }
     }
 
     /// Only the owner may read the key file.
