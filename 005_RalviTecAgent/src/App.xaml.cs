@@ -115,7 +115,7 @@ public partial class App : Application
         // Each channel is tried only until it succeeds once, so a retry never opens a second
         // server on the same name.
         if (!RalviTecActive) RalviTecActive = StartPipe(AgentPipeServer.DefaultName);
-        if (!OpenSshActive) OpenSshActive = StartPipe("openssh-ssh-agent");
+        if (!OpenSshActive) OpenSshActive = StartPipe(AgentPipeServer.OpenSshName);
         if (!PuttyActive)
             // another pageant running as this user keeps its clients on that one instead
             try

@@ -35,7 +35,7 @@ public partial class AgentWindow : Window
 
     AgentKey? Selected => (List.SelectedItem as Row)?.Key;
 
-    public int UnlockedCount => Enumerable.Count(List.Items.Cast<Row>(), r => r.Unlocked);
+    public int UnlockedCount => List.Items.Cast<Row>().Count(r => r.Unlocked);
 
     public AgentWindow(App app)
     {
@@ -128,8 +128,8 @@ public partial class AgentWindow : Window
                 {
                     // The values are read here on the UI thread, so the background task never
                     // touches the dialog.
-                    var (p, c, r) = (last.Passphrase, last.Confirm, last.Retention);
-                    Add(await Task.Run(() => AgentKey.Unlocked(KeyTool.Open(path, p), path, c, r)));
+                    var (passphrase, confirm, retention) = (last.Passphrase, last.Confirm, last.Retention);
+                    Add(await Task.Run(() => AgentKey.Unlocked(KeyTool.Open(path, passphrase), path, confirm, retention)));
                     continue;
                 }
                 catch (Exception) { }
