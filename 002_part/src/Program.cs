@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Text;
 using RalviTec.Core.Agent;
 
@@ -41,7 +43,7 @@ internal class Program
     internal static byte[] HandleMessage(byte[] message)
     {
         bool launched = false;
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         while (true)
         {
             try
@@ -76,11 +78,11 @@ internal class Program
         if (!File.Exists(agent)) return false;
         try
         {
-            var psi = new System.Diagnostics.ProcessStartInfo(agent, "--tray") { UseShellExecute = true };
+            var psi = new ProcessStartInfo(agent, "--tray") { UseShellExecute = true };
             // Disposing only releases the process handle; the started agent keeps running.
-            System.Diagnostics.Process.Start(psi)?.Dispose();
+            Process.Start(psi)?.Dispose();
             return true;
         }
-        catch (System.ComponentModel.Win32Exception) { return false; }
+        catch (Win32Exception) { return false; }
     }
 }
