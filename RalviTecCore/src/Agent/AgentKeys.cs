@@ -1,8 +1,3 @@
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-
 namespace RalviTec.Core.Agent;
 
 internal interface IAgentLoginKey

@@ -1,12 +1,3 @@
-using System.Buffers.Binary;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Threading.Channels;
-using MySqlConnector;
-using Renci.SshNet;
-using Renci.SshNet.Common;
-
 namespace RalviTec.Core.Ssh;
 
 /// <summary>Null cancels the login.</summary>
