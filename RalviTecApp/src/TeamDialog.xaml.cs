@@ -97,8 +97,8 @@ public partial class TeamDialog : Window
 
         // The password needs at least TeamFile.MinPasswordLength characters and must match its
         // repeat. This is checked before the save dialog appears.
-        ErrorText.Text = Password1.Password.Length < TeamFile.MinPasswordLength ? T.S("team_password_short", TeamFile.MinPasswordLength)
-            : Password1.Password != Password2.Password ? T.S("team_password_mismatch") : "";
+        ErrorText.Text = FilePasswordBox.Password.Length < TeamFile.MinPasswordLength ? T.S("team_password_short", TeamFile.MinPasswordLength)
+            : FilePasswordBox.Password != RepeatBox.Password ? T.S("team_password_mismatch") : "";
         if (ErrorText.Text.Length > 0) return;
 
         var dialog = new SaveFileDialog { Filter = Filter, DefaultExt = TeamFile.Extension,
@@ -112,7 +112,7 @@ public partial class TeamDialog : Window
         // effect.
         var passwords = users && PasswordsBox.IsChecked == true;
         // Control values are read here because the worker thread must not touch WPF controls.
-        var password = Password1.Password;
+        var password = FilePasswordBox.Password;
         // Disabling the whole tree blocks edits and a second OK while writing.
         Root.IsEnabled = false;
         try
