@@ -12,7 +12,7 @@ namespace RalviTec.App;
 /// <summary>Export and import of team bundles: a tree of profiles by folder to choose from.</summary>
 public partial class TeamDialog : Window
 {
-    static string Filter => "RalviTec Team (*.gshteam)|*.gshteam";
+    static string Filter => $"RalviTec Team (*{TeamFile.Extension})|*{TeamFile.Extension}";
 
     private readonly List<Row> _rows;
     private readonly IReadOnlyCollection<SessionProfile>? _export;
@@ -102,7 +102,7 @@ public partial class TeamDialog : Window
         if (ErrorText.Text.Length > 0) return;
 
         var dialog = new SaveFileDialog { Filter = Filter, DefaultExt = TeamFile.Extension,
-            FileName = "Team.gshteam", DefaultDirectory = SaveFolder.Default, CreateTestFile = false };
+            FileName = "Team" + TeamFile.Extension, DefaultDirectory = SaveFolder.Default, CreateTestFile = false };
         if (dialog.ShowDialog(this) != true) return;
 
         // The bundle consists of the chosen profiles.
